@@ -1,6 +1,7 @@
 // Stand-in for the firewall service (and the Windows firewall) that the client talks to,
 // written for local runs and tests. This file: the host that owns the state, the two pipe
 // servers and the callbacks to the subscribed clients.
+using Google.Protobuf.WellKnownTypes;
 using GrpcDotNetNamedPipes;
 using System;
 using System.Collections.Generic;
@@ -8,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using WindowsFirewallControl;
-using Google.Protobuf.WellKnownTypes;
 
 namespace FirewallService
 {
@@ -34,7 +34,7 @@ namespace FirewallService
         public AuditMode AuditMode = AuditMode.Blocked;
         public string StoreNotifications = string.Empty;
         public List<SettingsData> UserSettings = new List<SettingsData>();
-        public int FirewallLocation;
+        public int FirewallLocation = 0; // network location code; nothing in the contract sets it
         public List<Package> Packages = new List<Package>();
         public List<Rule> Rules = FirewallHost.DefaultRules();
         public List<LogEntry> Log = new List<LogEntry>();
@@ -110,14 +110,14 @@ namespace FirewallService
             }
         }
 
-        /// <summary>Applies a change under the lock and reports success (the form most Set calls answer in).</summary>
-        internal BoolValue Write(Action<ServiceState> write)
+        /// <summary>Applies a change under the lock and reports success (the answer of most Set calls).</summary>
+        internal Task<BoolValue> Set(Action<ServiceState> write)
         {
             lock (Sync)
             {
                 write(State);
             }
-            return new BoolValue { Value = true };
+            return Task.FromResult(new BoolValue { Value = true });
         }
 
         internal bool Subscribe(int pid)

@@ -30,7 +30,7 @@ namespace GrpcDotNetNamedPipes
         public override TResponse BlockingUnaryCall<TRequest, TResponse>(
             Method<TRequest, TResponse> method, string host, CallOptions options, TRequest request)
         {
-            var payload = method.RequestMarshaller.Serializer(request);
+            var payload = PipeSerialization.Serialize(method.RequestMarshaller, request);
             byte[] response;
             if (options.Deadline == null && !options.CancellationToken.CanBeCanceled)
             {
@@ -41,7 +41,7 @@ namespace GrpcDotNetNamedPipes
                 response = ExchangeAsync(method.FullName, payload, options).GetAwaiter().GetResult();
             }
 
-            return method.ResponseMarshaller.Deserializer(response);
+            return PipeSerialization.Deserialize(method.ResponseMarshaller, response);
         }
 
         public override AsyncUnaryCall<TResponse> AsyncUnaryCall<TRequest, TResponse>(
@@ -77,14 +77,14 @@ namespace GrpcDotNetNamedPipes
         private async Task<TResponse> CallAsync<TRequest, TResponse>(
             Method<TRequest, TResponse> method, CallOptions options, TRequest request)
         {
-            var payload = method.RequestMarshaller.Serializer(request);
+            var payload = PipeSerialization.Serialize(method.RequestMarshaller, request);
             var response = await ExchangeAsync(method.FullName, payload, options).ConfigureAwait(false);
-            return method.ResponseMarshaller.Deserializer(response);
+            return PipeSerialization.Deserialize(method.ResponseMarshaller, response);
         }
 
         /// <summary>
-        /// Runs the exchange on the thread pool and gives up on it at the deadline or on cancellation,
-        /// closing the pipe so the exchange ends too.
+        /// Runs the exchange on a thread of its own (it blocks on the pipe) and gives up on it at the
+        /// deadline or on cancellation, closing the pipe so the exchange ends too.
         /// </summary>
         private async Task<byte[]> ExchangeAsync(string method, byte[] payload, CallOptions options)
         {
@@ -97,11 +97,21 @@ namespace GrpcDotNetNamedPipes
                 {
                     throw new RpcException(new Status(StatusCode.DeadlineExceeded, "Deadline exceeded."));
                 }
+
+                if (timeout.TotalMilliseconds > int.MaxValue)
+                {
+                    timeout = Timeout.InfiniteTimeSpan;
+                }
             }
 
-            token.ThrowIfCancellationRequested();
+            if (token.IsCancellationRequested)
+            {
+                throw new RpcException(new Status(StatusCode.Cancelled, "Call cancelled."));
+            }
+
             var pipe = CreatePipe();
-            var exchange = Task.Run(() => Exchange(pipe, method, payload));
+            var exchange = Task.Factory.StartNew(() => Exchange(pipe, method, payload), CancellationToken.None,
+                TaskCreationOptions.LongRunning, TaskScheduler.Default);
             using (var waitCancel = CancellationTokenSource.CreateLinkedTokenSource(token))
             {
                 var wait = Task.Delay(timeout, waitCancel.Token);
@@ -122,7 +132,7 @@ namespace GrpcDotNetNamedPipes
 
         private NamedPipeClientStream CreatePipe()
         {
-            return new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.None);
+            return new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         }
 
         /// <summary>

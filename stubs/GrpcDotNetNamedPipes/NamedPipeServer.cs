@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace GrpcDotNetNamedPipes
 {
@@ -25,6 +24,7 @@ namespace GrpcDotNetNamedPipes
             new ConcurrentDictionary<NamedPipeServerStream, byte>();
         private readonly object _lock = new object();
         private NamedPipeServerStream _listener;
+        private Thread _acceptThread;
         private bool _started;
         private bool _disposed;
 
@@ -60,8 +60,8 @@ namespace GrpcDotNetNamedPipes
                 _started = true;
             }
 
-            var thread = new Thread(AcceptLoop) { IsBackground = true, Name = "NamedPipeServer " + _pipeName };
-            thread.Start();
+            _acceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "NamedPipeServer " + _pipeName };
+            _acceptThread.Start();
         }
 
         public void Dispose()
@@ -74,21 +74,29 @@ namespace GrpcDotNetNamedPipes
                 }
 
                 _disposed = true;
-                _shutdown.Cancel();
                 _listener?.Dispose();
                 _listener = null;
             }
+
+            _shutdown.Cancel();
 
             foreach (var connection in _connections.Keys)
             {
                 connection.Dispose();
             }
+
+            // Once the accept loop is gone, a new server may take the same pipe name.
+            _acceptThread?.Join(1000);
         }
 
         private NamedPipeServerStream CreateStream()
         {
             const int max = NamedPipeServerStream.MaxAllowedServerInstances;
-            if (_options.PipeSecurity != null)
+
+            // Mono on Unix (pipes over Unix domain sockets) has no pipe ACLs: its constructor with
+            // PipeSecurity throws PlatformNotSupportedException after taking a share of the listening
+            // socket, which then stays open. So the ACL is only tried on Windows.
+            if (_options.PipeSecurity != null && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 try
                 {
@@ -97,7 +105,7 @@ namespace GrpcDotNetNamedPipes
                 }
                 catch (Exception ex) when (ex is PlatformNotSupportedException || ex is NotImplementedException)
                 {
-                    // Mono on Unix may not apply ACLs; the pipe is then created with default access.
+                    // A runtime without pipe ACLs: the pipe gets the default access.
                 }
             }
 
@@ -139,7 +147,16 @@ namespace GrpcDotNetNamedPipes
 
                 ReplaceListener(stream);
                 _connections.TryAdd(stream, 0);
-                Task.Run(() => Serve(stream));
+                if (_shutdown.IsCancellationRequested)
+                {
+                    // Accepted while disposing (on Mono a pending accept outlives its instance).
+                    _connections.TryRemove(stream, out _);
+                    stream.Dispose();
+                    return;
+                }
+
+                // A thread of its own: handlers may block, and the thread pool must stay free for I/O.
+                new Thread(() => Serve(stream)) { IsBackground = true }.Start();
             }
         }
 
@@ -191,8 +208,9 @@ namespace GrpcDotNetNamedPipes
             }
             finally
             {
-                _connections.TryRemove(stream, out _);
+                // Disposed before it leaves the set, so Dispose() never returns with it still open.
                 stream.Dispose();
+                _connections.TryRemove(stream, out _);
             }
         }
 

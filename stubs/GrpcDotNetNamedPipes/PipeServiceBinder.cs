@@ -25,9 +25,9 @@ namespace GrpcDotNetNamedPipes
 
             Handlers[method.FullName] = async (payload, context) =>
             {
-                var request = method.RequestMarshaller.Deserializer(payload);
+                var request = PipeSerialization.Deserialize(method.RequestMarshaller, payload);
                 var response = await handler(request, context).ConfigureAwait(false);
-                return method.ResponseMarshaller.Serializer(response);
+                return PipeSerialization.Serialize(method.ResponseMarshaller, response);
             };
         }
     }
