@@ -57,6 +57,7 @@ namespace WindowsFirewallControl.Enums
         HotKeyConnectionsPanel,
         HotKeyLock,
         HotKeyProfile,
+        HotKeyElevate,
 
         // Updates
         UpdateAddress,

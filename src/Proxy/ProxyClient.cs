@@ -52,7 +52,7 @@ namespace WindowsFirewallControl.Proxy
             };
 
             _server = new NamedPipeServer($"wfc_client_1bbc4e9a705d5008dcf1681af47162f6_{currentProcessId}", namedPipeServerOptions);
-            BindService(_server.ServiceBinder, this);
+            RpcClient.BindService(_server.ServiceBinder, this);
             _server.Start();
         }
 
@@ -363,10 +363,10 @@ namespace WindowsFirewallControl.Proxy
                                         rule.Location = RuleServices.GetLocation();
                                         rule.Protocol = 256;
                                         rule.Action = RuleAction.Allow;
-                                        rule.LocalPorts = null;
-                                        rule.LocalAddresses = null;
-                                        rule.RemotePorts = null;
-                                        rule.RemoteAddresses = null;
+                                        rule.LocalPorts = string.Empty;
+                                        rule.LocalAddresses = string.Empty;
+                                        rule.RemotePorts = string.Empty;
+                                        rule.RemoteAddresses = string.Empty;
                                         rule.Source = TranslationService.GetValue("230");
 
                                         Manager.Instance.ProxyClientElevated.CreateRule(rule);

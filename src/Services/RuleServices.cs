@@ -131,7 +131,7 @@ namespace WindowsFirewallControl.Services
         {
             parentWindow.Topmost = true;
 
-            var userDialog = new UserDialog((uint)action != 0)
+            var userDialog = new UserDialog((int)action)
             {
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = parentWindow
@@ -217,8 +217,8 @@ namespace WindowsFirewallControl.Services
                 {
                     // The balloon reports only the last rule's action and program.
                     Manager.Instance.NotifyIcon.ShowBalloonTip(3, rules.Last().Action == RuleAction.Block
-                        ? TranslationService.GetValue("012")
-                        : TranslationService.GetValue("013"), rules.Last().Program, System.Windows.Forms.ToolTipIcon.None);
+                        ? TranslationService.GetValue("013")
+                        : TranslationService.GetValue("012"), rules.Last().Program, System.Windows.Forms.ToolTipIcon.None);
                 }
             });
         }

@@ -69,7 +69,7 @@ internal static class AuthenticodeTools
         using (UnmanagedPointer wvtDataPtr = new(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))),
             AllocMethod.HGlobal))
         {
-            WINTRUST_DATA wvtData = new(fileInfo);
+            using WINTRUST_DATA wvtData = new(fileInfo);
             nint pGuid = guidPtr;
             nint pWVTData = wvtDataPtr;
             // Both structures are copied into unmanaged blocks. These are freed when the using

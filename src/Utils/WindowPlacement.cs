@@ -18,7 +18,7 @@ namespace WindowsFirewallControl.Utils
 
         public static void RestorePosition(WindowBase window, RegValue regValue)
         {
-            string settings = RegistryService.GetValue(regValue, null);
+            string settings = RegistryService.GetValue<string>(regValue, null);
 
             // With no stored value, only the notification window gets a default width of 80. Every
             // other window keeps its XAML size.

@@ -25,7 +25,7 @@ namespace WindowsFirewallControl.Validations
 
             // Reversed so that, for addresses, the final overwritten message names the earliest
             // bad entry in the original order.
-            List<string> list = input.Split(',').Reverse().ToList();
+            List<string> list = Enumerable.Reverse(input.Split(',')).ToList();
 
             ResultCheck resultCheck = CheckParameters(list);
 
@@ -86,7 +86,7 @@ namespace WindowsFirewallControl.Validations
             if (isSpace)
                 return TranslationService.GetValue("921");
 
-            List<string> list = input.Split(',').Reverse().ToList();
+            List<string> list = Enumerable.Reverse(input.Split(',')).ToList();
             string result = "";
 
             ResultCheck resultCheck = CheckParameters(list);

@@ -558,10 +558,10 @@ namespace WindowsFirewallControl.ViewModels
                         CanDisableRule = false;
                         CanDeleteRule = false;
                         // A read-only rule can still be opened (modify stays true) while every
-                        // change action is disabled. The return skips the group-authorize and
-                        // export-all updates below.
+                        // change action is disabled. The return skips the export-all update below.
                         CanModifyRule = true;
                         CanDuplicateRule = false;
+                        CanAuthorizeGroup = false;
 
                         return;
                     }
@@ -602,8 +602,7 @@ namespace WindowsFirewallControl.ViewModels
                     foreach (var rule1 in SelectedItems)
                     {
                         // Any read-only rule in a multi-selection disables all change actions and
-                        // returns at once. The counts and merge state are left as they were at
-                        // that point.
+                        // returns at once.
                         if (rule1.IsReadOnly)
                         {
                             if (SelectedItems.Count == 1)
@@ -626,6 +625,8 @@ namespace WindowsFirewallControl.ViewModels
                             CanDeleteRule = false;
                             CanModifyRule = false;
                             CanDuplicateRule = false;
+                            CanMergeRule = false;
+                            CanAuthorizeGroup = false;
 
                             return;
                         }
@@ -1352,7 +1353,7 @@ namespace WindowsFirewallControl.ViewModels
             // turned that prompt off.
             if (selected.Rule.EdgeTraversal == 3)
             {
-                if (RegistryService.GetValue(RegValue.UserConfirmRule, true))
+                if (RegistryService.GetValue(RegValue.UserConfirmRule, false))
                 {
                     Manager.Instance.ViewManager.OpenProperties(selected, ViewPurpose.Modify);
                 }
@@ -1479,20 +1480,20 @@ namespace WindowsFirewallControl.ViewModels
             };
 
             var localAddresses = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.LocalAddresses)).Select(x => x.LocalAddresses)).Split(',').Distinct().ToList();
-            rule2.LocalAddresses = !string.IsNullOrEmpty(localAddresses.First()) ? string.Join(",", localAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : null;
+            rule2.LocalAddresses = !string.IsNullOrEmpty(localAddresses.First()) ? string.Join(",", localAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
 
             // Ports are ordered by text and then by length. For example, "80,443" and "8080,80"
             // give "80,443,8080", with no duplicate 80.
             var localPorts = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.LocalPorts)).Select(x => x.LocalPorts)).Split(',').Distinct().OrderBy(x => x).ToArray();
             Array.Sort(localPorts, (x1, x2) => x1.Length.CompareTo(x2.Length));
-            rule2.LocalPorts = !string.IsNullOrEmpty(localPorts.First()) ? string.Join(",", localPorts) : null;
+            rule2.LocalPorts = !string.IsNullOrEmpty(localPorts.First()) ? string.Join(",", localPorts) : string.Empty;
 
             var remoteAddresses = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.RemoteAddresses)).Select(x => x.RemoteAddresses)).Split(',').Distinct().ToList();
-            rule2.RemoteAddresses = !string.IsNullOrEmpty(remoteAddresses.First()) ? string.Join(",", remoteAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : null;
+            rule2.RemoteAddresses = !string.IsNullOrEmpty(remoteAddresses.First()) ? string.Join(",", remoteAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
 
             var remotePorts = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.RemotePorts)).Select(x => x.RemotePorts)).Split(',').Distinct().OrderBy(x => x).ToArray();
             Array.Sort(remotePorts, (x1, x2) => x1.Length.CompareTo(x2.Length));
-            rule2.RemotePorts = !string.IsNullOrEmpty(remotePorts.First()) ? string.Join(",", remotePorts) : null;
+            rule2.RemotePorts = !string.IsNullOrEmpty(remotePorts.First()) ? string.Join(",", remotePorts) : string.Empty;
 
             Manager.Instance.ViewManager.OpenProperties(new RuleData(rule2), ViewPurpose.Merge);
 

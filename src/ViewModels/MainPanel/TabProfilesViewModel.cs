@@ -97,7 +97,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 			{
 				// Once the confirmation setting is stored, the level is switched off without
 				// asking again.
-				if (RegistryService.GetValue(RegValue.UserConfirmProfile, true))
+				if (RegistryService.GetValue(RegValue.UserConfirmProfile, false))
 				{
 					m_IsDisabled = value;
 					if (m_IsDisabled)
@@ -107,7 +107,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 				}
 				else if (value)
 				{
-					// Asked only when switching off; clearing the flag skips the dialog.
+					// Asked only when switching off, until the user chooses not to be asked again.
 					var vm = new ActionDialogConfirmation(RegValue.UserConfirmProfile)
 					{
 						WindowStartupLocation = WindowStartupLocation.CenterOwner,

@@ -224,8 +224,8 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 
                 m_ModeDelete = value;
 
-                // Setting true only stores the flag. The mode is pushed when a flag is cleared,
-                // computed from whatever the other flags hold at that moment.
+                // The mode is computed from ModeDisable: setting this flag leaves the push to
+                // ModeDisable being cleared, in whichever order the two radio buttons report.
                 if (!m_ModeDelete)
                     SetSecureRulesMode();
             }
@@ -240,8 +240,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 
                 m_ModeDisable = value;
 
-                if (!m_ModeDisable)
-                    SetSecureRulesMode();
+                SetSecureRulesMode();
             }
         }
 

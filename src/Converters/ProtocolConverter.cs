@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+using WindowsFirewallControl.Data;
+using WindowsFirewallControl.Services;
+
+namespace WindowsFirewallControl.Converters
+{
+    /// <summary>
+    /// Shows a protocol number by its name, e.g. 6 as "TCP".
+    /// </summary>
+    public class ProtocolConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // GridSortingBehavior hands the whole row to the converter when the column is sorted.
+            if (value is RuleData ruleData)
+            {
+                return RuleServices.GetProtocol(ruleData.Protocol);
+            }
+
+            return value is int protocol ? RuleServices.GetProtocol(protocol) : null;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            // The protocol columns and lists are shown only, never edited through this converter.
+            return Binding.DoNothing;
+        }
+    }
+}
