@@ -55,7 +55,6 @@ namespace WindowsFirewallControl.Enums
         HotKeyMainPanel,
         HotKeyRulesPanel,
         HotKeyConnectionsPanel,
-        HotKeyLock,
         HotKeyProfile,
         HotKeyElevate,
 
