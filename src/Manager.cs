@@ -50,12 +50,6 @@ namespace WindowsFirewallControl
         private RuleLocation m_Location;
         private int m_Timeout;
         private int m_Expiration;
-        private int m_UrlCheckIp;
-        private int m_UrlCheckWhoIs;
-        private int m_UrlCheckFile;
-        private string m_NotificationSoundFile;
-        private bool m_IsNotificationSound;
-        private bool m_NotificationOnTop;
 
         #endregion
 
@@ -221,70 +215,23 @@ namespace WindowsFirewallControl
         }
 
         /// <summary>
-        /// Indexes into the lists of UrlServices.
+        /// Indexes into the lists of UrlServices. These and the notification settings below are
+        /// stored in the registry by the tabs that set them.
         /// </summary>
-        public int UrlCheckIp
-        {
-            get => m_UrlCheckIp;
-            set
-            {
-                m_UrlCheckIp = value;
-                RegistryService.SetValue(RegValue.UrlCheckIp, value);
-            }
-        }
+        public int UrlCheckIp { get; set; }
 
-        public int UrlCheckWhoIs
-        {
-            get => m_UrlCheckWhoIs;
-            set
-            {
-                m_UrlCheckWhoIs = value;
-                RegistryService.SetValue(RegValue.UrlCheckWhoIs, value);
-            }
-        }
+        public int UrlCheckWhoIs { get; set; }
 
-        public int UrlCheckFile
-        {
-            get => m_UrlCheckFile;
-            set
-            {
-                m_UrlCheckFile = value;
-                RegistryService.SetValue(RegValue.UrlCheckFile, value);
-            }
-        }
+        public int UrlCheckFile { get; set; }
 
         /// <summary>
         /// Empty or null plays the default system sound.
         /// </summary>
-        public string NotificationSoundFile
-        {
-            get => m_NotificationSoundFile;
-            set
-            {
-                m_NotificationSoundFile = value;
-                RegistryService.SetValue(RegValue.NotificationSoundFile, value ?? string.Empty);
-            }
-        }
+        public string NotificationSoundFile { get; set; }
 
-        public bool IsNotificationSound
-        {
-            get => m_IsNotificationSound;
-            set
-            {
-                m_IsNotificationSound = value;
-                RegistryService.SetValue(RegValue.NotificationSoundEnabled, value);
-            }
-        }
+        public bool IsNotificationSound { get; set; }
 
-        public bool NotificationOnTop
-        {
-            get => m_NotificationOnTop;
-            set
-            {
-                m_NotificationOnTop = value;
-                RegistryService.SetValue(RegValue.NotificationTopMost, value);
-            }
-        }
+        public bool NotificationOnTop { get; set; }
 
         #endregion
 
@@ -309,12 +256,12 @@ namespace WindowsFirewallControl
             m_Location = RegistryService.GetValue(RegValue.RuleLocation, RuleLocation.All);
             m_Timeout = RegistryService.GetValue(RegValue.NotificationTimeout, 30);
             m_Expiration = RegistryService.GetValue(RegValue.RuleExpiration, 10);
-            m_UrlCheckIp = RegistryService.GetValue(RegValue.UrlCheckIp, 0);
-            m_UrlCheckWhoIs = RegistryService.GetValue(RegValue.UrlCheckWhoIs, 0);
-            m_UrlCheckFile = RegistryService.GetValue(RegValue.UrlCheckFile, 0);
-            m_NotificationSoundFile = RegistryService.GetValue(RegValue.NotificationSoundFile, string.Empty);
-            m_IsNotificationSound = RegistryService.GetValue(RegValue.NotificationSoundEnabled, false);
-            m_NotificationOnTop = RegistryService.GetValue(RegValue.NotificationTopMost, true);
+            UrlCheckIp = RegistryService.GetValue(RegValue.UrlCheckIp, 0);
+            UrlCheckWhoIs = RegistryService.GetValue(RegValue.UrlCheckWhoIs, 0);
+            UrlCheckFile = RegistryService.GetValue(RegValue.UrlCheckFile, 0);
+            NotificationSoundFile = RegistryService.GetValue(RegValue.NotificationSoundFile, string.Empty);
+            IsNotificationSound = RegistryService.GetValue(RegValue.NotificationSoundEnabled, false);
+            NotificationOnTop = RegistryService.GetValue(RegValue.NotificationTopMost, true);
             ProxyInfo = ProxyClient.GetProxyConfig();
             IsAdmin = App.IsAdministrator;
 

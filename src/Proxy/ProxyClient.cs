@@ -150,7 +150,7 @@ namespace WindowsFirewallControl.Proxy
             var requestData = new LogEntriesMessage
             {
                 LogEntries = logEntries,
-                Direction = direction,
+                Direction = 0,
                 EventId = eventId,
                 SkipMulticast = skipMulticast
             };
