@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -494,7 +493,7 @@ namespace WindowsFirewallControl.ViewModels
                 return;
             }
 
-            Process.Start(string.Format(url, address));
+            App.ExecuteCmd(string.Format(url, address), null, false);
         }
 
         #endregion Private Methods

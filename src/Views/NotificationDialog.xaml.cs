@@ -116,7 +116,7 @@ namespace WindowsFirewallControl.Views
         /// </summary>
         private void CreateRule(RuleAction action, bool temporary)
         {
-            if (Data.IsEditing && m_EditFields.Any(x => Data[x] != null))
+            if (Data.IsEditing && m_EditFields.Any(x => !string.IsNullOrEmpty(Data[x])))
                 return;
 
             var rule = new Rule

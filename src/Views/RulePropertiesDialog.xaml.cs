@@ -152,7 +152,8 @@ namespace WindowsFirewallControl.Views
             if (!ProtocolList.Contains(rule.Protocol))
                 ProtocolList.Add(rule.Protocol);
 
-            CanEdit = !ruleData.IsReadOnly;
+            // Locked, or without the rights to change rules, the rule is only shown.
+            CanEdit = !ruleData.IsReadOnly && Manager.Instance.IsAvailable && Manager.Instance.IsAdmin;
             // Inbound rules whose edge traversal defers to the user (3) keep their direction.
             IsDirectionEnabled = rule.EdgeTraversal != 3;
             // The panel gives the merged rule the action of the merged rules.
