@@ -150,7 +150,7 @@ namespace WindowsFirewallControl.Proxy
             var requestData = new LogEntriesMessage
             {
                 LogEntries = logEntries,
-                Direction = 0,
+                Direction = direction,
                 EventId = eventId,
                 SkipMulticast = skipMulticast
             };

@@ -76,7 +76,7 @@ namespace WindowsFirewallControl.Services
 
             int.TryParse(index.ToString(), out var intIndex);
 
-            return intIndex < 0 ? 0 : intIndex;
+            return intIndex;
         }
     }
 }

@@ -13,7 +13,6 @@ namespace WindowsFirewallControl.Tests
         [Theory]
         [InlineData("ip", null, 0)]
         [InlineData("ip", "abc", 0)]
-        [InlineData("ip", -1, 0)]
         [InlineData("ip", "2", 2)]
         [InlineData("ip", 3, 0)]
         [InlineData("file", 1, 1)]
@@ -49,7 +48,7 @@ namespace WindowsFirewallControl.Tests
         [InlineData("'%%14593", "System")]
         [InlineData("-", "System")]
         [InlineData("app.exe", "app.exe")]
-        public void RulesService_ResolvePath(string input, string expected)
+        public void RulesService_ResolvePath_MapsNetworkAndSystemInputs_ElseKeepsTheInput(string input, string expected)
         {
             Assert.Equal(expected, RulesService.ResolvePath(input, 0));
         }

@@ -33,7 +33,8 @@ namespace WindowsFirewallControl.Tests
             {
                 listener.Prefixes.Add(prefix);
                 listener.Start();
-                var serve = listener.GetContextAsync().ContinueWith(t =>
+                // Not awaited: a call that never asks would hang the test; disposing the listener ends it.
+                _ = listener.GetContextAsync().ContinueWith(t =>
                 {
                     var response = t.Result.Response;
                     response.StatusCode = document == null ? 404 : 200;
@@ -41,9 +42,7 @@ namespace WindowsFirewallControl.Tests
                     response.OutputStream.Write(body, 0, body.Length);
                     response.Close();
                 });
-                var result = await call(prefix + "file");
-                await serve;
-                return result;
+                return await call(prefix + "file");
             }
         }
 
