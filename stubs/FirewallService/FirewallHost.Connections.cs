@@ -98,14 +98,20 @@ namespace FirewallService
         }
 
         /// <summary>
-        /// The firewall's decision: firewall off allows all; else a matching enabled rule decides
-        /// (Block wins over Allow); else the profile: Low allows outbound, everything else blocks.
+        /// The firewall's decision: firewall off allows all, High Filtering blocks all; else a
+        /// matching enabled rule decides (Block wins over Allow); else the profile: Low allows
+        /// outbound, everything else blocks.
         /// </summary>
         private static RuleAction Decide(ServiceState state, Rule connection)
         {
             if (state.Profile == Profile.Disabled)
             {
                 return RuleAction.Allow;
+            }
+
+            if (state.Profile == Profile.High)
+            {
+                return RuleAction.Block;
             }
 
             var matches = state.Rules.Where(r => Matches(r, connection)).ToList();
