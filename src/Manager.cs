@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Media;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -272,6 +273,8 @@ namespace WindowsFirewallControl
 
             if (ConnectToService())
             {
+                _ = DeleteTemporaryRules();
+
                 if (IsSecureBoot && Profile == Profile.High)
                 {
                     ShowBalloonTip(App.ApplicationName, TranslationService.GetValue("321"));
@@ -324,6 +327,27 @@ namespace WindowsFirewallControl
             }));
 
             return true;
+        }
+
+        /// <summary>
+        /// Temporary rules last until the program restarts: those of the last run are deleted.
+        /// </summary>
+        private async Task DeleteTemporaryRules()
+        {
+            try
+            {
+                var rulesMessage = new RulesMessage();
+                rulesMessage.Rules.AddRange((await ProxyClient.GetRules()).Where(x => x.Group == ProfilesService.TemporaryGroup));
+
+                if (rulesMessage.Rules.Count > 0)
+                {
+                    await ProxyClientElevated.DeleteRules(rulesMessage);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(168, "The temporary rules could not be deleted.", "Exception: " + ex.Message);
+            }
         }
 
         private void ReadServiceState()
@@ -658,6 +682,7 @@ namespace WindowsFirewallControl
 
         public void OpenFileLocation(string path)
         {
+            path = Environment.ExpandEnvironmentVariables(path);
             App.ExecuteCmd("explorer.exe", $"/select,\"{path}\"", false);
         }
 
@@ -666,6 +691,7 @@ namespace WindowsFirewallControl
         /// </summary>
         public void CheckFile(string path)
         {
+            path = Environment.ExpandEnvironmentVariables(path);
             string hash;
 
             try

@@ -155,7 +155,7 @@ namespace WindowsFirewallControl
 
         /// <summary>
         /// The state of the service or the lock changed: the Main Panel gets new tabs (on the same
-        /// tab) and the Rules Panel reloads.
+        /// tab), the Rules Panel reloads and the Connections Log follows the lock.
         /// </summary>
         public void Refresh()
         {
@@ -172,6 +172,12 @@ namespace WindowsFirewallControl
                 RulesPanel.ViewModel.IsAvailable = Manager.Instance.IsAvailable;
                 RulesPanel.ViewModel.IsAdmin = Manager.Instance.IsAdmin;
                 RulesPanel.ViewModel.Refresh(false);
+            }
+
+            if (ConnectionsPanel?.ViewModel != null)
+            {
+                ConnectionsPanel.ViewModel.IsAvailable = Manager.Instance.IsAvailable;
+                ConnectionsPanel.ViewModel.IsAdmin = Manager.Instance.IsAdmin;
             }
         }
 

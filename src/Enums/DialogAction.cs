@@ -9,6 +9,8 @@ namespace WindowsFirewallControl.Enums
         ReconfirmSecureRules,
         ImportPolicy,
         RestorePolicy,
-        RestoreRecommendedRules
+        RestoreRecommendedRules,
+        DisableBlockedLogging,
+        RestartSettings
     }
 }

@@ -60,6 +60,9 @@ namespace WindowsFirewallControl.Enums
 
         // Updates
         UpdateAddress,
-        VendorMessage
+        VendorMessage,
+
+        // Interface language: the file in the "lang" folder, empty for the built-in English texts
+        LanguageFile
     }
 }

@@ -34,6 +34,10 @@ namespace WindowsFirewallControl.Interfaces
 
         bool BlockedConnections { get; set; }
 
+        bool IsAvailable { get; set; }
+
+        bool IsAdmin { get; set; }
+
         DeferredAction DeferredAction { get; }
 
         void ExecuteCustomizeRuleCommand();

@@ -1,6 +1,8 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using WindowsFirewallControl.Enums;
 using WindowsFirewallControl.Logger;
 
@@ -92,5 +94,36 @@ namespace WindowsFirewallControl.Services
                 Log.Warning(205, "Saving a setting in the registry has failed.", $"Setting: {regValue}", ex);
             }
         }
+
+        /// <summary>
+        /// Every value under the key as its name and text: what Export sends to the service.
+        /// </summary>
+        internal static List<SettingsData> GetValues()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(KeyPath))
+            {
+                return key?.GetValueNames().Select(x => new SettingsData { Name = x, Value = Convert.ToString(key.GetValue(x), CultureInfo.InvariantCulture) }).ToList() ?? [];
+            }
+        }
+
+        /// <summary>
+        /// Writes back what GetValues gave: a whole number as DWORD (as SetValue stores bools, ints
+        /// and enums), anything else as text.
+        /// </summary>
+        internal static void SetValues(IEnumerable<SettingsData> settings)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            {
+                foreach (var setting in settings)
+                {
+                    if (int.TryParse(setting.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number))
+                        key.SetValue(setting.Name, number, RegistryValueKind.DWord);
+                    else
+                        key.SetValue(setting.Name, setting.Value, RegistryValueKind.String);
+                }
+            }
+        }
+
+        internal static void DeleteValues() => Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
     }
 }

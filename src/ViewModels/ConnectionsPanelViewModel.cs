@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using WindowsFirewallControl.Common;
@@ -25,6 +26,7 @@ namespace WindowsFirewallControl.ViewModels
         private RelayCommand m_RefreshCommand;
         private RelayCommand m_CustomizeRuleCommand;
         private RelayCommand m_CopyCommand;
+        private RelayCommand m_ClearLogCommand;
         private RelayCommand<string> m_CustomCommand;
 
         private bool m_CanQuery = true;
@@ -206,10 +208,50 @@ namespace WindowsFirewallControl.ViewModels
                 }
                 else
                 {
-                    Manager.Instance.AuditMode = allowedConnections ? AuditMode.Allowed : AuditMode.Disabled;
+                    // Notifications are of blocked connections: once confirmed, they are turned off too.
+                    var actionDialog = new Views.ActionDialog(DialogAction.DisableBlockedLogging)
+                    {
+                        WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                        Owner = Manager.Instance.ViewManager.ConnectionsPanel
+                    };
+                    actionDialog.ShowDialog();
+
+                    if (actionDialog.Action)
+                    {
+                        Manager.Instance.AuditMode = allowedConnections ? AuditMode.Allowed : AuditMode.Disabled;
+                        Manager.Instance.NotificationMode = Notification.ModeDisabled;
+                        Manager.Instance.ViewManager.Refresh();
+                    }
                 }
 
                 OnPropertyChanged(nameof(BlockedConnections));
+            }
+        }
+
+        /// <summary>
+        /// Allowed connections are logged in the audit modes Allowed and Everything. Changing it
+        /// keeps the logging of blocked connections as it is.
+        /// </summary>
+        public bool AllowedConnections
+        {
+            get => Manager.Instance.AuditMode == AuditMode.Allowed || Manager.Instance.AuditMode == AuditMode.Everything;
+            set
+            {
+                if (AllowedConnections == value)
+                {
+                    return;
+                }
+
+                if (value)
+                {
+                    Manager.Instance.AuditMode = BlockedConnections ? AuditMode.Everything : AuditMode.Allowed;
+                }
+                else
+                {
+                    Manager.Instance.AuditMode = BlockedConnections ? AuditMode.Blocked : AuditMode.Disabled;
+                }
+
+                OnPropertyChanged(nameof(AllowedConnections));
             }
         }
 
@@ -263,6 +305,14 @@ namespace WindowsFirewallControl.ViewModels
             get
             {
                 return m_CopyCommand ?? (m_CopyCommand = new RelayCommand(() => View.CopyToClipbboard()));
+            }
+        }
+
+        public ICommand ClearLogCommand
+        {
+            get
+            {
+                return m_ClearLogCommand ?? (m_ClearLogCommand = new RelayCommand(ExecuteClearLogCommand));
             }
         }
 
@@ -395,6 +445,17 @@ namespace WindowsFirewallControl.ViewModels
                 m_IsRefreshPending = false;
                 ExecuteRefreshCommand();
             }
+        }
+
+        private void ExecuteClearLogCommand()
+        {
+            if (!IsAvailable || !IsAdmin)
+            {
+                return;
+            }
+
+            Manager.Instance.ProxyClientElevated.ClearSecurityEventLog();
+            ExecuteRefreshCommand();
         }
 
         private void DoSearch()

@@ -30,6 +30,12 @@ namespace WindowsFirewallControl.Views
                 case DialogAction.RestoreRecommendedRules:
                     Message = TranslationService.GetValue("423");
                     break;
+                case DialogAction.DisableBlockedLogging:
+                    Message = TranslationService.GetValue("759");
+                    break;
+                case DialogAction.RestartSettings:
+                    Message = TranslationService.GetValue("329");
+                    break;
             }
 
             InitializeComponent();

@@ -112,7 +112,7 @@ namespace WindowsFirewallControl.Views
         /// <summary>
         /// Without customizing, the rule applies to the whole program in the direction chosen for
         /// new rules; customized, it takes the edit fields. A temporary rule is removed again after
-        /// the expiration time.
+        /// the expiration time, and at the latest when the program starts again.
         /// </summary>
         private void CreateRule(RuleAction action, bool temporary)
         {
@@ -151,12 +151,12 @@ namespace WindowsFirewallControl.Views
             if (temporary)
             {
                 // The rules panel recognizes temporary rules by this English text.
-                rule.Description = $"Rule valid until {DateTime.Now.AddMinutes(Manager.Instance.Expiration):t}";
+                rule.Description = Manager.Instance.Expiration > 0 ? $"Rule valid until {DateTime.Now.AddMinutes(Manager.Instance.Expiration):t}" : "Rule valid until WFC restart";
             }
 
             Manager.Instance.ProxyClientElevated.CreateRule(rule);
 
-            if (temporary)
+            if (temporary && Manager.Instance.Expiration > 0)
                 DeleteWhenExpired(rule, TimeSpan.FromMinutes(Manager.Instance.Expiration));
 
             Manager.Instance.ViewManager.RulesPanel?.ViewModel?.Refresh(false);

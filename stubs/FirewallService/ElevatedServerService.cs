@@ -36,8 +36,8 @@ namespace FirewallService
         public override Task<ImportMessage> ImportPolicy(FileDataMessage request, ServerCallContext context) => Task.FromResult(_host.ImportPolicy(request));
         public override Task<BoolValue> RestorePolicy(Empty request, ServerCallContext context) => Bool(_host.RestorePolicy());
         public override Task<BoolValue> SetLockMode(LockModeMessage request, ServerCallContext context) => Bool(_host.SetLockMode(request.Value, request.Password));
-        public override Task<BoolValue> SetSecureAccess(BoolValue request, ServerCallContext context) => _host.Set(s => s.SecureAccess = request.Value);
-        public override Task<BoolValue> SetSecureBoot(BoolValue request, ServerCallContext context) => _host.Set(s => s.SecureBoot = request.Value);
+        public override Task<BoolValue> SetSecureAccess(BoolValue request, ServerCallContext context) => _host.SetAndUpdate(s => s.SecureAccess = request.Value);
+        public override Task<BoolValue> SetSecureBoot(BoolValue request, ServerCallContext context) => _host.SetAndUpdate(s => s.SecureBoot = request.Value);
         public override Task<BoolValue> SetSecureRules(BoolValue request, ServerCallContext context) => _host.Set(s => s.SecureRules = request.Value);
         public override Task<BoolValue> SetSecureRulesMode(SecureRulesModeMessage request, ServerCallContext context) => _host.Set(s => s.SecureRulesMode = request.SecureRulesMode);
         public override Task<BoolValue> SetSecureProfile(BoolValue request, ServerCallContext context) => _host.Set(s => s.SecureProfile = request.Value);
@@ -45,8 +45,8 @@ namespace FirewallService
         public override Task<BoolValue> SetNotificationBehavior(NotificationBehaviorMessage request, ServerCallContext context) => _host.Set(s => s.NotificationBehavior = request.Behavior);
         public override Task<BoolValue> SetShellIntegration(ShellInfoMessage request, ServerCallContext context) => _host.Set(s => (s.ShellIntegration, s.ShellIntegrationPath) = (request.Value, request.Path));
         public override Task<BoolValue> SetStartWithWindows(BoolValue request, ServerCallContext context) => _host.Set(s => s.StartWithWindows = request.Value);
-        public override Task<BoolValue> SetSecureGroups(StringListMessage request, ServerCallContext context) => _host.Set(s => s.SecureGroups = request.Strings.ToList());
+        public override Task<BoolValue> SetSecureGroups(StringListMessage request, ServerCallContext context) => _host.SetSecureGroups(request.Strings);
         public override Task<BoolValue> CreateRecommendedRules(StringValue request, ServerCallContext context) => Bool(_host.CreateRecommendedRules(request.Value));
-        public override Task<BoolValue> SetAuditMode(AuditModeMessage request, ServerCallContext context) => _host.Set(s => s.AuditMode = request.AuditMode);
+        public override Task<BoolValue> SetAuditMode(AuditModeMessage request, ServerCallContext context) => _host.SetAndUpdate(s => s.AuditMode = request.AuditMode);
     }
 }

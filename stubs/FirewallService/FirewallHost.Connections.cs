@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using WindowsFirewallControl;
 
@@ -20,47 +21,48 @@ namespace FirewallService
 
         /// <summary>
         /// Decides one connection, logs it as the audit mode asks and notifies the clients of a
-        /// blocked outbound one. Line: <c>&lt;out|in&gt; &lt;program path&gt; &lt;remote address&gt;
-        /// &lt;remote port&gt; &lt;pid&gt; [tcp|udp|protocol number]</c> (protocol defaults to TCP).
-        /// Returns the log entry (Action is the decision).
+        /// blocked outbound one that the user has not decided yet. Line: <c>&lt;out|in&gt; &lt;program
+        /// path&gt; &lt;local address&gt; &lt;local port&gt; &lt;remote address&gt; &lt;remote port&gt; &lt;pid&gt;
+        /// [tcp|udp|protocol number]</c> (protocol defaults to TCP); a path in double quotes may hold
+        /// spaces. Returns the log entry (Action is the decision); <paramref name="notified"/> tells
+        /// whether the clients were notified.
         /// </summary>
         /// <exception cref="FormatException">The line is not in that form.</exception>
-        public Rule Connect(string line)
+        public Rule Connect(string line, out bool notified)
         {
-            var parts = (line ?? string.Empty).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length < 5 || parts.Length > 6)
+            var parts = Regex.Matches(line ?? string.Empty, "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToArray();
+            if (parts.Length < 7 || parts.Length > 8)
             {
-                throw new FormatException("Expected: <out|in> <program path> <remote address> <remote port> <pid> [protocol]");
+                throw new FormatException("Expected: <out|in> <program path> <local address> <local port> <remote address> <remote port> <pid> [protocol]");
             }
 
             var direction = parts[0].ToLowerInvariant() == "out" ? RuleDirection.Out
                 : parts[0].ToLowerInvariant() == "in" ? RuleDirection.In
                 : throw new FormatException($"Direction must be 'out' or 'in', not '{parts[0]}'.");
-            if (!int.TryParse(parts[3], out var port) || port < 0 || port > 65535)
+            var localPort = ParsePort(parts[3], "local");
+            var port = ParsePort(parts[5], "remote");
+            if (!int.TryParse(parts[6], out var pid) || pid < 0)
             {
-                throw new FormatException($"Bad remote port '{parts[3]}'.");
+                throw new FormatException($"Bad process id '{parts[6]}'.");
             }
-            if (!int.TryParse(parts[4], out var pid) || pid < 0)
-            {
-                throw new FormatException($"Bad process id '{parts[4]}'.");
-            }
-            var protocol = parts.Length == 6 ? ParseProtocol(parts[5]) : 6;
+            var protocol = parts.Length == 8 ? ParseProtocol(parts[7]) : 6;
 
             var program = parts[1];
             var entry = new Rule
             {
-                Name = program.Substring(program.LastIndexOfAny(new[] { '\\', '/' }) + 1),
+                Name = FileName(program),
                 Program = program,
                 Direction = direction,
                 Protocol = protocol,
-                RemoteAddresses = parts[2],
+                LocalAddresses = parts[2],
+                LocalPorts = localPort.ToString(CultureInfo.InvariantCulture),
+                RemoteAddresses = parts[4],
                 RemotePorts = port.ToString(CultureInfo.InvariantCulture),
                 ProcessId = pid,
                 Enabled = RuleEnabled.Yes,
                 TimeGenerated = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             };
 
-            bool notify;
             lock (Sync)
             {
                 entry.Action = Decide(State, entry);
@@ -75,16 +77,43 @@ namespace FirewallService
                     }
                 }
 
-                notify = blocked && direction == RuleDirection.Out
-                    && State.NotificationMode != Notification.ModeDisabled
-                    && !State.NotificationExceptions.Any(e => SamePath(e, program));
+                notified = blocked && ShouldNotify(State, entry);
             }
 
-            if (notify)
+            if (notified)
             {
                 Notify(entry.Clone());
             }
             return entry;
+        }
+
+        /// <summary>
+        /// A blocked connection is notified when it is outbound, blocked connections are logged
+        /// (turning that logging off turns the notifications off), notifications are on, the profile
+        /// is not High Filtering, no exception (a full path or a folder) holds the program and no
+        /// rule of the program decides it yet. The search takes the program's enabled block rules,
+        /// and as the behaviour flags say its enabled allow rules (Allow), its disabled rules
+        /// (Disabled) and the enabled block rules for all programs that match the connection (Block).
+        /// </summary>
+        private static bool ShouldNotify(ServiceState state, Rule connection)
+        {
+            var behavior = state.NotificationBehavior;
+            var program = connection.Program;
+            return connection.Direction == RuleDirection.Out
+                && (state.AuditMode == AuditMode.Blocked || state.AuditMode == AuditMode.Everything)
+                && state.NotificationMode != Notification.ModeDisabled
+                && state.Profile != Profile.High
+                && !state.NotificationExceptions.Any(e => SamePath(e, program) || InFolder(e, program))
+                && !state.Rules.Any(r => (!IsAny(r.Program) && SamePath(r.Program, program)
+                        && (r.Direction == RuleDirection.Out || r.Direction == RuleDirection.BothWays)
+                        && (r.Enabled == RuleEnabled.No ? behavior.HasFlag(NotificationBehavior.Disabled)
+                            : r.Action == RuleAction.Block || behavior.HasFlag(NotificationBehavior.Allow)))
+                    || (behavior.HasFlag(NotificationBehavior.Block) && IsAny(r.Program) && r.Action == RuleAction.Block && Matches(r, connection)));
+        }
+
+        private static int ParsePort(string text, string side)
+        {
+            return int.TryParse(text, out var port) && port >= 0 && port <= 65535 ? port : throw new FormatException($"Bad {side} port '{text}'.");
         }
 
         private static int ParseProtocol(string text)
@@ -130,7 +159,9 @@ namespace FirewallService
                 && (IsAny(rule.Program) || SamePath(rule.Program, connection.Program))
                 && (rule.Protocol == 0 || rule.Protocol == 256 || rule.Protocol == connection.Protocol)
                 && ListMatches(rule.RemotePorts, item => PortMatches(item, int.Parse(connection.RemotePorts, CultureInfo.InvariantCulture)))
-                && ListMatches(rule.RemoteAddresses, item => AddressMatches(item, connection.RemoteAddresses));
+                && ListMatches(rule.RemoteAddresses, item => AddressMatches(item, connection.RemoteAddresses))
+                && ListMatches(rule.LocalPorts, item => PortMatches(item, int.Parse(connection.LocalPorts, CultureInfo.InvariantCulture)))
+                && ListMatches(rule.LocalAddresses, item => AddressMatches(item, connection.LocalAddresses));
         }
 
         private static bool IsAny(string value)
@@ -142,6 +173,18 @@ namespace FirewallService
         {
             return string.Equals(Environment.ExpandEnvironmentVariables(a.Trim()), Environment.ExpandEnvironmentVariables(b.Trim()),
                 StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The file name of a Windows or Unix path.</summary>
+        internal static string FileName(string path) => path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+
+        /// <summary>The folder, or a folder inside it, holds the program.</summary>
+        private static bool InFolder(string folder, string program)
+        {
+            var prefix = Environment.ExpandEnvironmentVariables(folder.Trim()).TrimEnd('\\', '/');
+            var path = Environment.ExpandEnvironmentVariables(program.Trim());
+            return prefix.Length > 0 && path.Length > prefix.Length && (path[prefix.Length] == '\\' || path[prefix.Length] == '/')
+                && path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>A comma list: empty, "*" or "Any" match everything; else one item must match.</summary>

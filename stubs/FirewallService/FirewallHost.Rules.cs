@@ -14,9 +14,14 @@ namespace FirewallService
     {
         public const string RecommendedGroup = "Recommended";
 
+        /// <summary>Stores a new rule; one sent without a name is named after its program's file.</summary>
         internal RuleResultMessage CreateRule(Rule request)
         {
             var rule = NewCopy(request);
+            if (rule.Name.Length == 0)
+            {
+                rule.Name = FileName(rule.Program);
+            }
             lock (Sync)
             {
                 State.Rules.Add(rule);
@@ -141,13 +146,14 @@ namespace FirewallService
             return true;
         }
 
-        /// <summary>Replaces the "Recommended" group with one outbound allow rule per program in the folder.</summary>
-        internal bool CreateRecommendedRules(string folder)
+        /// <summary>Replaces the "Recommended" group with one outbound allow rule per program in the
+        /// folder of the given program (the client sends its own path).</summary>
+        internal bool CreateRecommendedRules(string programPath)
         {
             string[] programs;
             try
             {
-                programs = Directory.GetFiles(folder, "*.exe", SearchOption.TopDirectoryOnly);
+                programs = Directory.GetFiles(Path.GetDirectoryName(programPath), "*.exe", SearchOption.TopDirectoryOnly);
             }
             catch (Exception ex) when (IsFileError(ex))
             {

@@ -22,7 +22,7 @@ namespace FirewallService
         public string LockHash; // null: not locked
         public bool SecureAccess, SecureBoot, SecureRules, SecureProfile;
         public SecureRulesMode SecureRulesMode = SecureRulesMode.Delete;
-        public List<string> SecureGroups = new List<string>();
+        public List<string> SecureGroups = new List<string>(FirewallHost.FixedSecureGroups);
         public Notification NotificationMode = Notification.ModeDisplay;
         public List<string> NotificationExceptions = new List<string>();
         public NotificationBehavior NotificationBehavior = NotificationBehavior.None;
@@ -34,7 +34,7 @@ namespace FirewallService
         public AuditMode AuditMode = AuditMode.Blocked;
         public string StoreNotifications = string.Empty;
         public List<SettingsData> UserSettings = new List<SettingsData>();
-        public int FirewallLocation = 0; // network location code; nothing in the contract sets it
+        public int FirewallLocation = 2; // network location code (Private); nothing in the contract sets it
         public List<Package> Packages = new List<Package>();
         public List<Rule> Rules = FirewallHost.DefaultRules();
         public List<LogEntry> Log = new List<LogEntry>();
@@ -55,6 +55,9 @@ namespace FirewallService
         public const string ServerPipeName = "wfc_server_1bbc4e9a705d5008dcf1681af47162f6";
         public const string ElevatedServerPipeName = "wfc_server_1bdc4e9a705d5008dcf1681af47162f6";
         public const string ClientPipePrefix = "wfc_client_1bbc4e9a705d5008dcf1681af47162f6_";
+
+        /// <summary>The client's own groups: always listed first among the secure groups.</summary>
+        internal static readonly string[] FixedSecureGroups = { "Windows Firewall Control", "Windows Firewall Control - Temporary rules" };
 
         internal readonly object Sync = new object();
         internal ServiceState State = new ServiceState();
@@ -100,6 +103,7 @@ namespace FirewallService
             }
             Broadcast(c => c.ProfileChanged(new ProfileMessage { Profile = Profile.Medium }, deadline: Deadline()));
             RulesChanged();
+            StateChanged();
         }
 
         internal T Read<T>(Func<ServiceState, T> read)
@@ -152,29 +156,43 @@ namespace FirewallService
             Broadcast(c => c.ProfileChanged(new ProfileMessage { Profile = profile }, deadline: Deadline()));
         }
 
+        /// <summary>Locks with the hash, unless already locked (false, the stored hash stays), or
+        /// unlocks with the same hash.</summary>
         internal bool SetLockMode(bool locked, string hash)
         {
             lock (Sync)
             {
                 if (locked)
                 {
+                    if (State.LockHash != null)
+                    {
+                        return false;
+                    }
                     State.LockHash = hash ?? string.Empty;
-                    return true;
                 }
-
-                if (State.LockHash == null)
+                else if (State.LockHash != null)
                 {
-                    return true;
+                    if (!string.Equals(State.LockHash, hash ?? string.Empty, StringComparison.Ordinal))
+                    {
+                        return false;
+                    }
+                    State.LockHash = null;
                 }
-
-                if (!string.Equals(State.LockHash, hash ?? string.Empty, StringComparison.Ordinal))
-                {
-                    return false;
-                }
-
-                State.LockHash = null;
-                return true;
             }
+            StateChanged();
+            return true;
+        }
+
+        /// <summary>Stores the secure groups with the client's own two first, whatever the order sent.</summary>
+        internal Task<BoolValue> SetSecureGroups(IEnumerable<string> groups) =>
+            Set(s => s.SecureGroups = FixedSecureGroups.Concat(groups.Except(FixedSecureGroups)).ToList());
+
+        /// <summary>Applies a change to a value the clients re-read on SendUpdates, then tells them.</summary>
+        internal Task<BoolValue> SetAndUpdate(Action<ServiceState> write)
+        {
+            var result = Set(write);
+            StateChanged();
+            return result;
         }
 
         internal InboundMode GetInboundMode()
@@ -196,6 +214,8 @@ namespace FirewallService
         }
 
         internal void CancelTask() => Interlocked.Exchange(ref _task, null)?.Cancel();
+
+        internal void StateChanged() => Broadcast(c => c.SendUpdates(new Empty(), deadline: Deadline()));
 
         internal void RulesChanged() => Broadcast(c => c.RefreshRules(new Empty(), deadline: Deadline()));
 

@@ -14,7 +14,8 @@ namespace FirewallService
                 host.Start();
                 Console.WriteLine($"Serving RpcServer on pipe {FirewallHost.ServerPipeName}");
                 Console.WriteLine($"Serving RpcElevatedServer on pipe {FirewallHost.ElevatedServerPipeName}");
-                Console.WriteLine("Type connections as '<out|in> <program path> <remote address> <remote port> <pid> [protocol]', 'exit' to stop.");
+                Console.WriteLine("Type connections as '<out|in> <program path> <local address> <local port> <remote address> <remote port> <pid> [protocol]'"
+                    + " (a path with spaces in double quotes), 'exit' to stop.");
 
                 string line;
                 while ((line = Console.ReadLine()) != null)
@@ -31,10 +32,11 @@ namespace FirewallService
 
                     try
                     {
-                        var entry = host.Connect(line);
+                        var entry = host.Connect(line, out var notified);
                         var verdict = entry.Action == RuleAction.Block ? "BLOCK" : "ALLOW";
                         var direction = entry.Direction == RuleDirection.Out ? "out" : "in";
-                        Console.WriteLine($"{verdict} {direction} {entry.Program} {entry.RemoteAddresses}:{entry.RemotePorts} (pid {entry.ProcessId})");
+                        Console.WriteLine($"{verdict} {direction} {entry.Program} {entry.LocalAddresses}:{entry.LocalPorts} -> {entry.RemoteAddresses}:{entry.RemotePorts} (pid {entry.ProcessId})"
+                            + (notified ? ", notified" : string.Empty));
                     }
                     catch (FormatException ex)
                     {

@@ -95,9 +95,9 @@ namespace FirewallService
 
         public override Task<BoolValue> ExportPolicy(FileDataMessage request, ServerCallContext context) => Bool(_host.ExportPolicy(request));
         public override Task<BoolValue> GetAutoUpdate(Empty request, ServerCallContext context) => Bool(_host.Read(s => s.AutoUpdate));
-        public override Task<BoolValue> SetAutoUpdate(BoolValue request, ServerCallContext context) => _host.Set(s => s.AutoUpdate = request.Value);
+        public override Task<BoolValue> SetAutoUpdate(BoolValue request, ServerCallContext context) => _host.SetAndUpdate(s => s.AutoUpdate = request.Value);
         public override Task<BoolValue> GetIncludeBeta(Empty request, ServerCallContext context) => Bool(_host.Read(s => s.IncludeBeta));
-        public override Task<BoolValue> SetIncludeBeta(BoolValue request, ServerCallContext context) => _host.Set(s => s.IncludeBeta = request.Value);
+        public override Task<BoolValue> SetIncludeBeta(BoolValue request, ServerCallContext context) => _host.SetAndUpdate(s => s.IncludeBeta = request.Value);
         public override Task<AuditModeMessage> GetAuditMode(Empty request, ServerCallContext context) => Task.FromResult(new AuditModeMessage { AuditMode = _host.Read(s => s.AuditMode) });
         public override Task<StringValue> GetStoreNotifications(Empty request, ServerCallContext context) => Task.FromResult(new StringValue { Value = _host.Read(s => s.StoreNotifications) });
         public override Task<BoolValue> SetStoreNotifications(StringValue request, ServerCallContext context) => _host.Set(s => s.StoreNotifications = request.Value);

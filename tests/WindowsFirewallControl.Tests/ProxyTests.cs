@@ -1,5 +1,6 @@
 extern alias service;
 
+using Google.Protobuf;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -99,6 +100,50 @@ namespace WindowsFirewallControl.Tests
         }
 
         [Fact]
+        public async Task CreateRecommendedRules_OfTheProgramsPath_AllowsEachProgramOfItsFolder()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "wfc.exe"), string.Empty);
+                File.WriteAllText(Path.Combine(folder, "tool.exe"), string.Empty);
+                Assert.True(Elevated.CreateRecommendedRules(Path.Combine(folder, "wfc.exe")));
+                Assert.Equal(new[] { Path.Combine(folder, "tool.exe"), Path.Combine(folder, "wfc.exe") },
+                    (await Client.GetRules()).Where(r => r.Group == FirewallHost.RecommendedGroup).Select(r => r.Program));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>Export, reset and import as the Options tab runs them: the registry values come back with their types.</summary>
+        [Fact]
+        public void UserSettings_ExportedByTheService_AreWrittenBackAfterAReset()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                RegistryService.SetValue(RegValue.LogAutoLoad, false);
+                RegistryService.SetValue(RegValue.HotKeyMainPanel, "Ctrl+Shift+F5");
+                Assert.True(Client.ExportUserSettings(RegistryService.GetValues(), file));
+
+                Client.ResetUserSettings();
+                RegistryService.DeleteValues();
+                Assert.True(RegistryService.GetValue(RegValue.LogAutoLoad, true));
+
+                var settings = JsonParser.Default.Parse<SettingsMessage>(File.ReadAllText(file)).Settings.ToList();
+                RegistryService.SetValues(settings);
+                Assert.True(Client.ImportUserSettings(settings));
+                Assert.Equal((false, "Ctrl+Shift+F5"), (RegistryService.GetValue(RegValue.LogAutoLoad, true), RegistryService.GetValue(RegValue.HotKeyMainPanel, string.Empty)));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void SetProfile_IsReturnedByGetProfile()
         {
             Assert.True(Elevated.SetProfile(Profile.High));
@@ -121,6 +166,7 @@ namespace WindowsFirewallControl.Tests
 
             Assert.True(Elevated.SetLockMode(Hash("pw"), true));
             Assert.True(Client.GetLockMode());
+            Assert.False(Elevated.SetLockMode(Hash("other"), true));
             Assert.False(Elevated.SetLockMode(Hash("pW"), false));
             Assert.True(Client.GetLockMode());
             Assert.True(Elevated.SetLockMode(Hash("pw"), false));
@@ -135,11 +181,11 @@ namespace WindowsFirewallControl.Tests
             Assert.True(Elevated.SetSecureRules(true));
             Assert.True(Elevated.SetSecureProfile(true));
             Assert.True(Elevated.SetSecureRulesMode(SecureRulesMode.DisableExcept));
-            Assert.True(Elevated.SetSecureGroups(new List<string> { "Core Networking", "Mine" }));
+            Assert.True(Elevated.SetSecureGroups(new List<string> { "Core Networking", ProfilesService.TemporaryGroup, "Mine", ProfilesService.DefaultGroup }));
 
             Assert.Equal((true, true, true, true), (Client.GetSecureAccess(), Client.GetSecureBoot(), Client.GetSecureRules(), Client.GetSecureProfile()));
             Assert.Equal(SecureRulesMode.DisableExcept, Client.GetSecureRulesMode());
-            Assert.Equal(new[] { "Core Networking", "Mine" }, Client.GetSecureGroups());
+            Assert.Equal(new[] { ProfilesService.DefaultGroup, ProfilesService.TemporaryGroup, "Core Networking", "Mine" }, Client.GetSecureGroups());
         }
 
         [Fact]
@@ -181,15 +227,15 @@ namespace WindowsFirewallControl.Tests
         {
             Assert.True(Elevated.SetAuditMode(AuditMode.Everything));
             Elevated.CreateRule(new Rule { Name = "ok", Program = @"C:\ok.exe", Direction = RuleDirection.Out, Action = RuleAction.Allow, Enabled = RuleEnabled.Yes });
-            m_Fixture.Host.Connect(@"out C:\bad.exe 203.0.113.1 443 11");
-            m_Fixture.Host.Connect(@"out C:\ok.exe 203.0.113.2 443 12");
-            m_Fixture.Host.Connect(@"in C:\bad.exe 203.0.113.3 80 11");
-            m_Fixture.Host.Connect(@"out C:\bad.exe 224.0.0.251 5353 11 udp");
+            m_Fixture.Host.Connect(@"out C:\bad.exe 192.0.2.1 50000 203.0.113.1 443 11", out _);
+            m_Fixture.Host.Connect(@"out C:\ok.exe 192.0.2.1 50000 203.0.113.2 443 12", out _);
+            m_Fixture.Host.Connect(@"in C:\bad.exe 192.0.2.1 50000 203.0.113.3 80 11", out _);
+            m_Fixture.Host.Connect(@"out C:\bad.exe 192.0.2.1 50000 224.0.0.251 5353 11 udp", out _);
 
             var entries = await Client.GetLogConnections(count, direction, eventId, skipMulticast);
 
             Assert.Equal(addresses, string.Join(" ", entries.Select(e => e.RemoteAddresses)));
-            Assert.All(entries, e => Assert.Equal(e.Program == @"C:\ok.exe" ? 12 : 11, e.ProcessId));
+            Assert.All(entries, e => Assert.Equal((e.Program == @"C:\ok.exe" ? 12 : 11, "192.0.2.1", "50000"), (e.ProcessId, e.LocalAddresses, e.LocalPorts)));
         }
 
         [Fact]
