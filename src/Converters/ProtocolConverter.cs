@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using WindowsFirewallControl.Data;
 using WindowsFirewallControl.Services;
 
 namespace WindowsFirewallControl.Converters
@@ -13,12 +12,6 @@ namespace WindowsFirewallControl.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // GridSortingBehavior hands the whole row to the converter when the column is sorted.
-            if (value is RuleData ruleData)
-            {
-                return RuleServices.GetProtocol(ruleData.Protocol);
-            }
-
             return value is int protocol ? RuleServices.GetProtocol(protocol) : null;
         }
 

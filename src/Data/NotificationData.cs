@@ -337,7 +337,8 @@ namespace WindowsFirewallControl.Data
 
         private void WorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Result is Collection<object> result)
+            // A failed worker leaves Signed at "..." and no parent; its Result would throw.
+            if (e.Error == null && e.Result is Collection<object> result)
             {
                 // Signed shows "..." until the worker completes, then shows the bool as "True" or
                 // "False".

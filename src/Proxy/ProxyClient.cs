@@ -38,14 +38,17 @@ namespace WindowsFirewallControl.Proxy
         {
             _currentProcessId = currentProcessId;
 
-            // allow anonymous users to connect to named pipe
+            // Only the pipe's owner, this user (S-1-3-4 is OWNER RIGHTS), may open the pipe or create
+            // instances of it, and the service (LocalSystem) may call it
             var pipeSecurity = new PipeSecurity();
             var pipeAccessRule = new PipeAccessRule(
-                new SecurityIdentifier(WellKnownSidType.WorldSid, null),
+                new SecurityIdentifier("S-1-3-4"),
                 PipeAccessRights.FullControl,
                 AccessControlType.Allow);
 
             pipeSecurity.AddAccessRule(pipeAccessRule);
+            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                PipeAccessRights.ReadWrite, AccessControlType.Allow));
             var namedPipeServerOptions = new NamedPipeServerOptions
             {
                 PipeSecurity = pipeSecurity
@@ -353,36 +356,41 @@ namespace WindowsFirewallControl.Proxy
                             };
                             worker.RunWorkerCompleted += (s, e) =>
                             {
-                                if (e.Result is bool isSigned)
+                                try
                                 {
-                                    if (isSigned && Manager.Instance.IsAdmin)
+                                    if (e.Error == null && e.Result is bool isSigned)
                                     {
-                                        rule.Direction = Manager.Instance.Direction;
-                                        rule.Group = ProfilesService.DefaultGroup;
-                                        rule.InterfaceTypes = "All";
-                                        rule.Location = RuleServices.GetLocation();
-                                        rule.Protocol = 256;
-                                        rule.Action = RuleAction.Allow;
-                                        rule.LocalPorts = string.Empty;
-                                        rule.LocalAddresses = string.Empty;
-                                        rule.RemotePorts = string.Empty;
-                                        rule.RemoteAddresses = string.Empty;
-                                        rule.Source = TranslationService.GetValue("230");
-
-                                        Manager.Instance.ProxyClientElevated.CreateRule(rule);
-                                        if (Manager.Instance.ViewManager.RulesPanel != null)
+                                        if (isSigned && Manager.Instance.IsAdmin)
                                         {
-                                            Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                                            rule.Direction = Manager.Instance.Direction;
+                                            rule.Group = ProfilesService.DefaultGroup;
+                                            rule.InterfaceTypes = "All";
+                                            rule.Location = RuleServices.GetLocation();
+                                            rule.Protocol = 256;
+                                            rule.Action = RuleAction.Allow;
+                                            rule.LocalPorts = string.Empty;
+                                            rule.LocalAddresses = string.Empty;
+                                            rule.RemotePorts = string.Empty;
+                                            rule.RemoteAddresses = string.Empty;
+                                            rule.Source = TranslationService.GetValue("230");
+
+                                            Manager.Instance.ProxyClientElevated.CreateRule(rule);
+                                            if (Manager.Instance.ViewManager.RulesPanel != null)
                                             {
-                                                Manager.Instance.ViewManager.RulesPanel?.ViewModel.Refresh(false);
-                                            }));
+                                                Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                                                {
+                                                    Manager.Instance.ViewManager.RulesPanel?.ViewModel.Refresh(false);
+                                                }));
+                                            }
+                                        }
+                                        else
+                                        {
+                                            Manager.Instance.OpenNotification(rule);
                                         }
                                     }
-                                    else
-                                    {
-                                        Manager.Instance.OpenNotification(rule);
-                                    }
-
+                                }
+                                finally
+                                {
                                     m_LastPaths.TryRemove(rule.Program, out _);
                                 }
                             };

@@ -149,7 +149,7 @@ namespace WindowsFirewallControl.Services
                 {
                     // Accepts only a path with a drive colon at index 1 that is not this
                     // application's own executable, so the dialog itself is never picked.
-                    if (filePath[1].ToString(CultureInfo.InvariantCulture) == ":" &&
+                    if (filePath.Length > 1 && filePath[1].ToString(CultureInfo.InvariantCulture) == ":" &&
                         string.Compare(filePath, App.ApplicationLocation, StringComparison.InvariantCultureIgnoreCase) != 0 &&
                         !string.IsNullOrWhiteSpace(filePath))
                     {

@@ -124,7 +124,8 @@ namespace WindowsFirewallControl.Services
         /// </summary>
         internal static void RemoveSortAndGroupingOnDataGrid(DataGrid dataGrid)
         {
-            var dataGridView = CollectionViewSource.GetDefaultView(dataGrid.ItemsSource);
+            // Without an items source the grid's own Items collection is the view.
+            var dataGridView = CollectionViewSource.GetDefaultView(dataGrid.ItemsSource) ?? dataGrid.Items;
 
             if (dataGridView != null)
             {

@@ -82,7 +82,9 @@ public static class GridSortingBehavior
                 // Assumes ItemsSource's default view is a ListCollectionView, as it is for an
                 // IList source. Any other view type throws here.
                 ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(grid.ItemsSource);
-                lcv.CustomSort = new ComparerWithComparer(converter, direction);
+                // A converter is only taken from a Binding, so the column's binding is one here.
+                var binding = (Binding)column.Binding;
+                lcv.CustomSort = new ComparerWithComparer(converter, direction, binding.Path?.Path, binding.ConverterParameter);
             }
         }
     }
@@ -92,22 +94,29 @@ internal class ComparerWithComparer : IComparer
 {
     private readonly IValueConverter m_Converter;
     private readonly ListSortDirection m_Direction;
+    private readonly string m_Path;
+    private readonly object m_Parameter;
 
     public ComparerWithComparer(IValueConverter converter,
-                                ListSortDirection direction)
+                                ListSortDirection direction,
+                                string path,
+                                object parameter)
     {
         m_Converter = converter;
         m_Direction = direction;
+        m_Path = path;
+        m_Parameter = parameter;
     }
 
     /// <summary>
-    /// The converter gets each whole row item with a null parameter. Sorting n rows converts
-    /// roughly 2·n·log n times.
+    /// The converter gets the value the binding's path reads from each row item (the whole item
+    /// when there is no path) and the binding's parameter. Sorting n rows converts roughly
+    /// 2·n·log n times.
     /// </summary>
     public int Compare(object x, object y)
     {
-        object compareValueX = m_Converter.Convert(x, typeof(string), null, System.Threading.Thread.CurrentThread.CurrentCulture);
-        object compareValueY = m_Converter.Convert(y, typeof(string), null, System.Threading.Thread.CurrentThread.CurrentCulture);
+        object compareValueX = m_Converter.Convert(GetValue(x), typeof(string), m_Parameter, System.Threading.Thread.CurrentThread.CurrentCulture);
+        object compareValueY = m_Converter.Convert(GetValue(y), typeof(string), m_Parameter, System.Threading.Thread.CurrentThread.CurrentCulture);
         if (m_Direction == ListSortDirection.Ascending)
         {
             return Comparer.Default.Compare(compareValueX, compareValueY);
@@ -116,5 +125,16 @@ internal class ComparerWithComparer : IComparer
         {
             return Comparer.Default.Compare(compareValueX, compareValueY) * -1;
         }
+    }
+
+    private object GetValue(object item)
+    {
+        if (!string.IsNullOrEmpty(m_Path))
+        {
+            foreach (var name in m_Path.Split('.'))
+                item = item?.GetType().GetProperty(name)?.GetValue(item);
+        }
+
+        return item;
     }
 }

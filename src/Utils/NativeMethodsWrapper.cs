@@ -21,7 +21,7 @@ public class NativeMethodsWrapper
     private static extern int GetWindowThreadProcessId(IntPtr handle, out uint processId);
 
     /// <summary>
-    /// On any failure the exception message is returned in place of a path.
+    /// On any failure, e.g. an elevated process whose module can't be read, the path is empty.
     /// </summary>
     public static string GetProcessPath(nint hwnd)
     {
@@ -30,9 +30,9 @@ public class NativeMethodsWrapper
             GetWindowThreadProcessId(hwnd, out uint _pid);
             return Process.GetProcessById((int)_pid).MainModule.FileName;
         }
-        catch (Exception ex)
+        catch
         {
-            return ex.Message;
+            return string.Empty;
         }
     }
 

@@ -119,8 +119,9 @@ internal class SingleInstanceManager
         try
         {
             using NamedPipeClientStream namedPipeClient = new(".", _pipeName, PipeDirection.Out, PipeOptions.None);
-            // Connect has no timeout and blocks until the first instance's pipe exists.
-            namedPipeClient.Connect();
+            // Waits up to 2000 ms for the first instance's pipe, so a first instance that stopped
+            // listening doesn't keep this one from exiting.
+            namedPipeClient.Connect(2000);
             if (namedPipeClient.IsConnected)
             {
                 byte[] buffer = Encoding.UTF8.GetBytes(args);

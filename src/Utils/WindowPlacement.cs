@@ -13,7 +13,7 @@ namespace WindowsFirewallControl.Utils
         /// </summary>
         public static void SavePosition(WindowBase window, RegValue regValue)
         {
-            RegistryService.SetValue(regValue, $"{DoubleToInt(window.RestoreBounds.Top)}'{DoubleToInt(window.RestoreBounds.Left)}'{DoubleToInt(window.RestoreBounds.Width)}'{DoubleToInt(window.RestoreBounds.Height)}'{window.ExtendedWidth}'{window.WindowState}");
+            RegistryService.SetValue(regValue, $"{DoubleToInt(window.RestoreBounds.Top)}'{DoubleToInt(window.RestoreBounds.Left)}'{DoubleToInt(window.RestoreBounds.Width)}'{DoubleToInt(window.RestoreBounds.Height)}'{DoubleToInt(window.ExtendedWidth.Value)}'{window.WindowState}");
         }
 
         public static void RestorePosition(WindowBase window, RegValue regValue)
@@ -68,8 +68,10 @@ namespace WindowsFirewallControl.Utils
             window.Width = Convert.ToDouble(values[2]);
             window.Height = Convert.ToDouble(values[3]);
             window.ExtendedWidth = new GridLength(Convert.ToDouble(values[4]), GridUnitType.Pixel);
-            // Throws if the stored state is not a WindowState name.
-            window.WindowState = (WindowState)Enum.Parse(typeof(WindowState), values[5]);
+            // Throws if the stored state is not a WindowState name. A window closed minimized
+            // opens in its normal state.
+            var windowState = (WindowState)Enum.Parse(typeof(WindowState), values[5]);
+            window.WindowState = windowState == WindowState.Minimized ? WindowState.Normal : windowState;
         }
 
         private static bool IsDigitsOnly(string str)

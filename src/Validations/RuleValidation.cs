@@ -135,7 +135,7 @@ namespace WindowsFirewallControl.Validations
 
                                 // Checked after the address, so a bad mask message replaces a bad
                                 // address message for the same item.
-                                if (!IsValidSubnetMask(split2[1]))
+                                if (!IsValidSubnetMask(split2[1], GetAddressFamily(split2[0])))
                                     result = $"{TranslationService.GetValue("933")}\n{item}";
 
                                 break;
@@ -208,14 +208,15 @@ namespace WindowsFirewallControl.Validations
             return false;
         }
 
-        private static bool IsValidSubnetMask(string subnet)
+        private static bool IsValidSubnetMask(string subnet, AddressFamily addressFamily)
         {
             if (GetAddressFamily(subnet) == AddressFamily.InterNetwork)
                 return true;
 
+            // A prefix length: at most 128 bits for an IPv6 address, 32 for IPv4.
             if (int.TryParse(subnet, out int value))
             {
-                if (value >= 0 && value <= 255)
+                if (value >= 0 && value <= (addressFamily == AddressFamily.InterNetworkV6 ? 128 : 32))
                     return true;
             }
 

@@ -938,7 +938,7 @@ namespace WindowsFirewallControl.ViewModels
 
             // Only groups that are not yet stored as secure are added. The list is walked
             // backwards so RemoveAt does not shift entries still to be checked.
-            var groupsToAdd = SelectedItems.Select(x => x.Group).Where(x => x != null).Distinct().ToList();
+            var groupsToAdd = SelectedItems.Select(x => x.Group).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
 
             var allGroups = Manager.Instance.ProxyClient.GetSecureGroups();
 
@@ -959,8 +959,9 @@ namespace WindowsFirewallControl.ViewModels
 
             allGroups.AddRange(groupsToAdd);
 
-            // The full secure list, old and new, is written back sorted.
-            Manager.Instance.ProxyClientElevated.SetSecureGroups(allGroups.OrderBy(x => x).ToList());
+            // The full secure list is written back in its stored order, the new groups last, so the
+            // protected first two stay first.
+            Manager.Instance.ProxyClientElevated.SetSecureGroups(allGroups);
 
             if (Manager.Instance.ViewManager.MainPanel != null)
             {

@@ -112,8 +112,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
                             foreach (Rule rule in rules)
                             {
                                 rule.Group = Services.ProfilesService.DefaultGroup;
-                                // The result of each ModifyRule is discarded, so the loop does not
-                                // wait for any of them.
+                                // Each ModifyRule waits for the service; its result is not checked.
                                 var _ = Manager.Instance.ProxyClientElevated.ModifyRule(rule);
                             }
 
@@ -363,7 +362,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
             NewGroup = null;
 
             // Update
-            Manager.Instance.ProxyClientElevated.SetSecureGroups(Groups.Select(x => x.Name).OrderBy(x => x).ToList());
+            Manager.Instance.ProxyClientElevated.SetSecureGroups(Groups.Select(x => x.Name).ToList());
 
             if (Manager.Instance.ViewManager.RulesPanel != null)
                 Manager.Instance.ViewManager.RulesPanel.ViewModel.ReloadGroups();
@@ -391,9 +390,9 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
         private async void ExecuteAddGroupsCommand(string parameter)
         {
             var rules = await Manager.Instance.ProxyClient.GetRules();
-            // Null groups are skipped. Names must match exactly to count as already present,
-            // unlike the add command.
-            var ruleGroups = rules.Select(x => x.Group).Where(x => x != null).Distinct().OrderBy(x => x);
+            // Rules without a group are skipped. Names must match exactly to count as already
+            // present, unlike the add command.
+            var ruleGroups = rules.Select(x => x.Group).Where(x => !string.IsNullOrEmpty(x)).Distinct().OrderBy(x => x);
             var existGroups = Groups.Select(x => x.Name).ToList();
 
             foreach (var item in ruleGroups)
