@@ -13,7 +13,7 @@ namespace WindowsFirewallControl.Interfaces
 
         IConnectionsPanelViewModel ViewModel { get; }
 
-        void CopyToClipbboard();
+        void CopyToClipboard();
 
         void UpdateView();
     }

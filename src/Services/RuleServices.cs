@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using WindowsFirewallControl.Common;
 using WindowsFirewallControl.Data;
 using WindowsFirewallControl.Utils;
 using WindowsFirewallControl.Views;
@@ -232,10 +233,10 @@ namespace WindowsFirewallControl.Services
             switch (Manager.Instance.Location)
             {
                 case RuleLocation.All: return int.MaxValue;
-                case RuleLocation.Domain: return 1;
-                case RuleLocation.Private: return 2;
+                case RuleLocation.Domain: return LocationCode.Domain;
+                case RuleLocation.Private: return LocationCode.Private;
                 case RuleLocation.DomainPrivate: return 3;
-                case RuleLocation.Public: return 4;
+                case RuleLocation.Public: return LocationCode.Public;
                 case RuleLocation.DomainPublic: return 5;
                 case RuleLocation.PrivatePublic: return 6;
                 default: return int.MaxValue;

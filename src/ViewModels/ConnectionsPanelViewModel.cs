@@ -304,7 +304,7 @@ namespace WindowsFirewallControl.ViewModels
         {
             get
             {
-                return m_CopyCommand ?? (m_CopyCommand = new RelayCommand(() => View.CopyToClipbboard()));
+                return m_CopyCommand ?? (m_CopyCommand = new RelayCommand(() => View.CopyToClipboard()));
             }
         }
 

@@ -523,9 +523,7 @@ namespace WindowsFirewallControl.ViewModels
             m_CountEnabled = 0;
             m_CountDisabled = 0;
 
-            var count = SelectedItems.Count;
-
-            switch (count)
+            switch (SelectedItems.Count)
             {
                 case 0:
                     DeleteRuleText = TranslationService.GetValue("765");
@@ -599,11 +597,11 @@ namespace WindowsFirewallControl.ViewModels
                 default:
                     m_CountAll = SelectedItems.Count;
 
-                    foreach (var rule1 in SelectedItems)
+                    foreach (var selected in SelectedItems)
                     {
                         // Any read-only rule in a multi-selection disables all change actions and
                         // returns at once.
-                        if (rule1.IsReadOnly)
+                        if (selected.IsReadOnly)
                         {
                             if (SelectedItems.Count == 1)
                             {
@@ -631,7 +629,7 @@ namespace WindowsFirewallControl.ViewModels
                             return;
                         }
 
-                        if (rule1.Action == RuleAction.Allow)
+                        if (selected.Action == RuleAction.Allow)
                         {
                             m_CountAllow++;
                         }
@@ -640,7 +638,7 @@ namespace WindowsFirewallControl.ViewModels
                             m_CountBlock++;
                         }
 
-                        if (rule1.Enabled == RuleEnabled.Yes)
+                        if (selected.Enabled == RuleEnabled.Yes)
                         {
                             m_CountEnabled++;
                         }
@@ -888,7 +886,7 @@ namespace WindowsFirewallControl.ViewModels
             CanQuery = false;
 
             var worker = new BackgroundWorker();
-            worker.DoWork += (s1, args1) =>
+            worker.DoWork += (s, e) =>
             {
                 // This runs off the UI thread and changes each RuleData in place before sending it
                 // to the elevated service. Read-only rules and rules already in the target group
@@ -920,7 +918,7 @@ namespace WindowsFirewallControl.ViewModels
 
             // The completion handler runs on the UI thread, where the group list can be rebuilt
             // from the updated rules.
-            worker.RunWorkerCompleted += (s1, args1) =>
+            worker.RunWorkerCompleted += (s, e) =>
             {
                 CanQuery = true;
                 ReloadGroups();
@@ -940,11 +938,11 @@ namespace WindowsFirewallControl.ViewModels
             // backwards so RemoveAt does not shift entries still to be checked.
             var groupsToAdd = SelectedItems.Select(x => x.Group).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
 
-            var allGroups = Manager.Instance.ProxyClient.GetSecureGroups();
+            var secureGroups = Manager.Instance.ProxyClient.GetSecureGroups();
 
             for (var i = groupsToAdd.Count - 1; i >= 0; i--)
             {
-                if (allGroups.Contains(groupsToAdd[i]))
+                if (secureGroups.Contains(groupsToAdd[i]))
                 {
                     groupsToAdd.RemoveAt(i);
                 }
@@ -957,11 +955,11 @@ namespace WindowsFirewallControl.ViewModels
                 return;
             }
 
-            allGroups.AddRange(groupsToAdd);
+            secureGroups.AddRange(groupsToAdd);
 
             // The full secure list is written back in its stored order, the new groups last, so the
             // protected first two stay first.
-            Manager.Instance.ProxyClientElevated.SetSecureGroups(allGroups);
+            Manager.Instance.ProxyClientElevated.SetSecureGroups(secureGroups);
 
             if (Manager.Instance.ViewManager.MainPanel != null)
             {
@@ -1263,9 +1261,9 @@ namespace WindowsFirewallControl.ViewModels
 
             // A bool argument comes from the merge path. It skips confirmation and marks that the
             // merged rule must be created after deletion.
-            if (obj is bool @bool)
+            if (obj is bool isMerge)
             {
-                m_IsMerge = @bool;
+                m_IsMerge = isMerge;
                 RemoveRules();
 
                 return;
@@ -1466,37 +1464,37 @@ namespace WindowsFirewallControl.ViewModels
 
             // Merge builds a new rule from the first selected rule's program, action, direction
             // and protocol. It is valid because CanMergeRule required these to match.
-            var rule1 = m_SelectedItems.First();
+            var firstRule = m_SelectedItems.First();
 
-            var rule2 = new Rule
+            var newRule = new Rule
             {
-                Program = rule1.Program,
-                Name = $"{rule1.Name} ({TranslationService.GetValue("831")})",
-                Action = rule1.Action,
-                Direction = rule1.Direction,
+                Program = firstRule.Program,
+                Name = $"{firstRule.Name} ({TranslationService.GetValue("831")})",
+                Action = firstRule.Action,
+                Direction = firstRule.Direction,
                 Description = string.Join("\n", m_SelectedItems.Select(x => x.Name)),
                 Group = ProfilesService.DefaultGroup,
                 Location = RuleServices.GetLocation(),
-                Protocol = rule1.Protocol
+                Protocol = firstRule.Protocol
             };
 
             var localAddresses = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.LocalAddresses)).Select(x => x.LocalAddresses)).Split(',').Distinct().ToList();
-            rule2.LocalAddresses = !string.IsNullOrEmpty(localAddresses.First()) ? string.Join(",", localAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
+            newRule.LocalAddresses = !string.IsNullOrEmpty(localAddresses.First()) ? string.Join(",", localAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
 
             // Ports are ordered by text and then by length. For example, "80,443" and "8080,80"
             // give "80,443,8080", with no duplicate 80.
             var localPorts = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.LocalPorts)).Select(x => x.LocalPorts)).Split(',').Distinct().OrderBy(x => x).ToArray();
             Array.Sort(localPorts, (x1, x2) => x1.Length.CompareTo(x2.Length));
-            rule2.LocalPorts = !string.IsNullOrEmpty(localPorts.First()) ? string.Join(",", localPorts) : string.Empty;
+            newRule.LocalPorts = !string.IsNullOrEmpty(localPorts.First()) ? string.Join(",", localPorts) : string.Empty;
 
             var remoteAddresses = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.RemoteAddresses)).Select(x => x.RemoteAddresses)).Split(',').Distinct().ToList();
-            rule2.RemoteAddresses = !string.IsNullOrEmpty(remoteAddresses.First()) ? string.Join(",", remoteAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
+            newRule.RemoteAddresses = !string.IsNullOrEmpty(remoteAddresses.First()) ? string.Join(",", remoteAddresses.OrderBy(x => x.Length).ThenBy(x => x)) : string.Empty;
 
             var remotePorts = string.Join(",", m_SelectedItems.Where(x => !string.IsNullOrEmpty(x.RemotePorts)).Select(x => x.RemotePorts)).Split(',').Distinct().OrderBy(x => x).ToArray();
             Array.Sort(remotePorts, (x1, x2) => x1.Length.CompareTo(x2.Length));
-            rule2.RemotePorts = !string.IsNullOrEmpty(remotePorts.First()) ? string.Join(",", remotePorts) : string.Empty;
+            newRule.RemotePorts = !string.IsNullOrEmpty(remotePorts.First()) ? string.Join(",", remotePorts) : string.Empty;
 
-            Manager.Instance.ViewManager.OpenProperties(new RuleData(rule2), ViewPurpose.Merge);
+            Manager.Instance.ViewManager.OpenProperties(new RuleData(newRule), ViewPurpose.Merge);
 
             // MergedRule is dereferenced here, so it must be set whenever the dialog reports
             // Response true. Deletion then runs without a confirmation prompt.

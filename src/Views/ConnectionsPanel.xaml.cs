@@ -57,16 +57,16 @@ namespace WindowsFirewallControl.Views
             UiServices.RestoreColumnsOrderOnDataGrid(DataGrid, RegistryService.GetValue(RegValue.LogColumnsOrder, string.Empty));
             UiServices.RestoreColumnsSizeOnDataGrid(DataGrid, RegistryService.GetValue(RegValue.LogColumnsSize, string.Empty));
 
-            ComboBox1.SelectedIndex = RegistryService.GetValue(RegValue.LogConnections, 0);
-            ComboBox2.SelectedIndex = RegistryService.GetValue(RegValue.LogDirection, 0);
-            ComboBox3.SelectedIndex = RegistryService.GetValue(RegValue.LogDays, 0);
-            ComboBox4.SelectedIndex = RegistryService.GetValue(RegValue.LogEntries, 0);
+            ConnectionsBox.SelectedIndex = RegistryService.GetValue(RegValue.LogConnections, 0);
+            DirectionBox.SelectedIndex = RegistryService.GetValue(RegValue.LogDirection, 0);
+            EntriesBox.SelectedIndex = RegistryService.GetValue(RegValue.LogDays, 0);
+            KindBox.SelectedIndex = RegistryService.GetValue(RegValue.LogEntries, 0);
             ComboBoxSelectionChanged(null, null);
 
-            ComboBox1.SelectionChanged += ComboBoxSelectionChanged;
-            ComboBox2.SelectionChanged += ComboBoxSelectionChanged;
-            ComboBox3.SelectionChanged += ComboBoxSelectionChanged;
-            ComboBox4.SelectionChanged += ComboBoxSelectionChanged;
+            ConnectionsBox.SelectionChanged += ComboBoxSelectionChanged;
+            DirectionBox.SelectionChanged += ComboBoxSelectionChanged;
+            EntriesBox.SelectionChanged += ComboBoxSelectionChanged;
+            KindBox.SelectionChanged += ComboBoxSelectionChanged;
             DataGrid.SelectionChanged += DataGridSelectionChanged;
             DataGrid.PreviewMouseDoubleClick += DataGridPreviewDoubleClick;
             DataGrid.PreviewKeyDown += DataGridOnPreviewKeyDown;
@@ -170,7 +170,7 @@ namespace WindowsFirewallControl.Views
 
         private void ComboBoxSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            switch (ComboBox1.SelectedIndex)
+            switch (ConnectionsBox.SelectedIndex)
             {
                 case 0:
                     ViewModel.LogConnections = 5157;
@@ -180,7 +180,7 @@ namespace WindowsFirewallControl.Views
                     break;
             }
 
-            switch (ComboBox2.SelectedIndex)
+            switch (DirectionBox.SelectedIndex)
             {
                 case 0:
                     ViewModel.LogDirection = 0;
@@ -193,7 +193,7 @@ namespace WindowsFirewallControl.Views
                     break;
             }
 
-            switch (ComboBox3.SelectedIndex)
+            switch (EntriesBox.SelectedIndex)
             {
                 case 0:
                     ViewModel.LogEntries = 100;
@@ -206,7 +206,7 @@ namespace WindowsFirewallControl.Views
                     break;
             }
 
-            switch (ComboBox4.SelectedIndex)
+            switch (KindBox.SelectedIndex)
             {
                 case 0:
                     ViewModel.LogKind = 0;
@@ -275,18 +275,18 @@ namespace WindowsFirewallControl.Views
             RegistryService.SetValue(RegValue.LogColumnsVisibility, UiServices.RetrieveColumnsVisibility(m_ContextMenuDictionary));
             RegistryService.SetValue(RegValue.LogColumnsOrder, UiServices.RetrieveColumnsOrder(DataGrid));
             RegistryService.SetValue(RegValue.LogColumnsSize, UiServices.RetrieveColumnsSize(DataGrid));
-            RegistryService.SetValue(RegValue.LogConnections, ComboBox1.SelectedIndex);
-            RegistryService.SetValue(RegValue.LogDirection, ComboBox2.SelectedIndex);
-            RegistryService.SetValue(RegValue.LogDays, ComboBox3.SelectedIndex);
-            RegistryService.SetValue(RegValue.LogEntries, ComboBox4.SelectedIndex);
+            RegistryService.SetValue(RegValue.LogConnections, ConnectionsBox.SelectedIndex);
+            RegistryService.SetValue(RegValue.LogDirection, DirectionBox.SelectedIndex);
+            RegistryService.SetValue(RegValue.LogDays, EntriesBox.SelectedIndex);
+            RegistryService.SetValue(RegValue.LogEntries, KindBox.SelectedIndex);
 
             // save window position
             WindowPlacement.SavePosition(this, RegValue.PlacementConnectionsPanel);
 
-            ComboBox1.SelectionChanged -= ComboBoxSelectionChanged;
-            ComboBox2.SelectionChanged -= ComboBoxSelectionChanged;
-            ComboBox3.SelectionChanged -= ComboBoxSelectionChanged;
-            ComboBox4.SelectionChanged -= ComboBoxSelectionChanged;
+            ConnectionsBox.SelectionChanged -= ComboBoxSelectionChanged;
+            DirectionBox.SelectionChanged -= ComboBoxSelectionChanged;
+            EntriesBox.SelectionChanged -= ComboBoxSelectionChanged;
+            KindBox.SelectionChanged -= ComboBoxSelectionChanged;
             DataGrid.SelectionChanged -= DataGridSelectionChanged;
             DataGrid.PreviewMouseDoubleClick -= DataGridPreviewDoubleClick;
             DataGrid.PreviewKeyDown -= DataGridOnPreviewKeyDown;
@@ -348,7 +348,7 @@ namespace WindowsFirewallControl.Views
             }
         }
 
-        public void CopyToClipbboard()
+        public void CopyToClipboard()
         {
             var propertyNames = new List<string>();
 

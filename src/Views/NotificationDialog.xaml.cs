@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using WindowsFirewallControl.Common;
 using WindowsFirewallControl.Data;
 using WindowsFirewallControl.Enums;
 using WindowsFirewallControl.Services;
@@ -27,9 +28,9 @@ namespace WindowsFirewallControl.Views
             // The edit fields start from the rule of the connection and the locations chosen for
             // new rules.
             var location = RuleServices.GetLocation();
-            Data.IsDomain = (location & 1) != 0;
-            Data.IsPrivate = (location & 2) != 0;
-            Data.IsPublic = (location & 4) != 0;
+            Data.IsDomain = (location & LocationCode.Domain) != 0;
+            Data.IsPrivate = (location & LocationCode.Private) != 0;
+            Data.IsPublic = (location & LocationCode.Public) != 0;
             Data.DirectionIndex = (byte)Data.Rule.Direction;
             Data.ProtocolIndex = Data.Protocols.FirstOrDefault(x => x.Value == Data.Rule.Protocol).Key;
 
@@ -173,7 +174,7 @@ namespace WindowsFirewallControl.Views
             if (Data.IsDomain && Data.IsPrivate && Data.IsPublic)
                 return int.MaxValue;
 
-            return (Data.IsDomain ? 1 : 0) | (Data.IsPrivate ? 2 : 0) | (Data.IsPublic ? 4 : 0);
+            return (Data.IsDomain ? LocationCode.Domain : 0) | (Data.IsPrivate ? LocationCode.Private : 0) | (Data.IsPublic ? LocationCode.Public : 0);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using WindowsFirewallControl.Common;
 using WindowsFirewallControl.Data;
 using WindowsFirewallControl.Helpers;
 using WindowsFirewallControl.Services;
@@ -74,7 +75,7 @@ namespace WindowsFirewallControl.Views
             // Domain, Private and Public are bits 1, 2 and 4; all three are int.MaxValue.
             rule.Location = IsDomain && IsPrivate && IsPublic
                 ? int.MaxValue
-                : (IsDomain ? 1 : 0) | (IsPrivate ? 2 : 0) | (IsPublic ? 4 : 0);
+                : (IsDomain ? LocationCode.Domain : 0) | (IsPrivate ? LocationCode.Private : 0) | (IsPublic ? LocationCode.Public : 0);
 
             m_RuleData.Action = (RuleAction)EditAction;
             m_RuleData.Enabled = EditEnabled ? RuleEnabled.Yes : RuleEnabled.No;
@@ -143,9 +144,9 @@ namespace WindowsFirewallControl.Views
             m_EditLocalAddresses = rule.LocalAddresses;
             m_EditRemoteAddresses = rule.RemoteAddresses;
             m_EditIcmpTypesAndCodes = rule.IcmpTypesAndCodes;
-            m_IsDomain = (rule.Location & 1) != 0;
-            m_IsPrivate = (rule.Location & 2) != 0;
-            m_IsPublic = (rule.Location & 4) != 0;
+            m_IsDomain = (rule.Location & LocationCode.Domain) != 0;
+            m_IsPrivate = (rule.Location & LocationCode.Private) != 0;
+            m_IsPublic = (rule.Location & LocationCode.Public) != 0;
 
             ProtocolList = Manager.Instance.Protocols.OrderBy(x => x.Key).Select(x => x.Value).ToList();
 
