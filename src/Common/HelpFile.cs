@@ -5,7 +5,7 @@ namespace WindowsFirewallControl.Common
     /// </summary>
     internal static class HelpFile
     {
-        internal const int lblHome = 10;
-        internal const int lblAbout = 33;
+        internal const int Home = 10;
+        internal const int About = 33;
     }
 }

@@ -26,7 +26,7 @@ namespace WindowsFirewallControl.Proxy
 
         private static int _failureCount;
 
-        private readonly ConcurrentDictionary<string, byte> m_LastPaths = new ConcurrentDictionary<string, byte>();
+        private readonly ConcurrentDictionary<string, byte> m_PendingPrograms = new ConcurrentDictionary<string, byte>();
 
         private int _currentProcessId = 0;
 
@@ -63,14 +63,14 @@ namespace WindowsFirewallControl.Proxy
         {
             try
             {
-                const string unixSocketPath = ".";
+                const string serverName = ".";
                 const string pipeName = "wfc_server_1bbc4e9a705d5008dcf1681af47162f6";
                 var namedPipeChannelOptions = new NamedPipeChannelOptions
                 {
                     ConnectionTimeout = 2000
                 };
                 _client = new RpcServer.RpcServerClient(
-                    new NamedPipeChannel(unixSocketPath, pipeName, namedPipeChannelOptions));
+                    new NamedPipeChannel(serverName, pipeName, namedPipeChannelOptions));
 
                 var boolValue = _client.Subscribe(new Int32Value
                 {
@@ -252,15 +252,13 @@ namespace WindowsFirewallControl.Proxy
 
         internal ProxyData GetProxyConfig()
         {
-            var proxyInfo = new ProxyData
+            return new ProxyData
             {
                 Address = RegistryService.GetValue(RegValue.ProxyAddress, string.Empty),
                 Password = EncryptionService.Decrypt(RegistryService.GetValue(RegValue.ProxyPassword, string.Empty)),
                 Username = EncryptionService.Decrypt(RegistryService.GetValue(RegValue.ProxyUsername, string.Empty)),
                 InUse = RegistryService.GetValue(RegValue.ProxyEnabled, false),
             };
-
-            return proxyInfo;
         }
 
         internal bool SetProxyConfig(ProxyData proxyInfo)
@@ -331,7 +329,7 @@ namespace WindowsFirewallControl.Proxy
 
         public override Task<Empty> RefreshRules(Empty request, ServerCallContext context)
         {
-            Application.Current.Dispatcher.Invoke(new System.Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 Manager.Instance.ViewManager.RulesPanel?.ViewModel?.Refresh(false);
             }), null);
@@ -346,13 +344,12 @@ namespace WindowsFirewallControl.Proxy
                 switch (Manager.Instance.NotificationMode)
                 {
                     case Notification.ModeLearning:
-                        if (m_LastPaths.TryAdd(rule.Program, 0))
+                        if (m_PendingPrograms.TryAdd(rule.Program, 0))
                         {
                             var worker = new BackgroundWorker();
                             worker.DoWork += (s, e) =>
                             {
-                                var result = AuthenticodeTools.CheckIfSigned(rule.Program, out _);
-                                e.Result = result;
+                                e.Result = AuthenticodeTools.CheckIfSigned(rule.Program, out _);
                             };
                             worker.RunWorkerCompleted += (s, e) =>
                             {
@@ -377,7 +374,7 @@ namespace WindowsFirewallControl.Proxy
                                             Manager.Instance.ProxyClientElevated.CreateRule(rule);
                                             if (Manager.Instance.ViewManager.RulesPanel != null)
                                             {
-                                                Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                                                Application.Current.Dispatcher.Invoke(new Action(() =>
                                                 {
                                                     Manager.Instance.ViewManager.RulesPanel?.ViewModel.Refresh(false);
                                                 }));
@@ -391,7 +388,7 @@ namespace WindowsFirewallControl.Proxy
                                 }
                                 finally
                                 {
-                                    m_LastPaths.TryRemove(rule.Program, out _);
+                                    m_PendingPrograms.TryRemove(rule.Program, out _);
                                 }
                             };
 

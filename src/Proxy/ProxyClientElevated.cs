@@ -25,13 +25,13 @@ namespace WindowsFirewallControl.Proxy
         {
             _currentProcessId = currentProcessId;
 
-            string wfc_serverPipe = ".";
-            string wfc_serverPipeName = "wfc_server_1bdc4e9a705d5008dcf1681af47162f6";
+            string serverName = ".";
+            string pipeName = "wfc_server_1bdc4e9a705d5008dcf1681af47162f6";
 
             // The channel connects to the local machine's pipe ("." is the local server) and waits
             // up to 2000 ms for a connection.
             _client = new RpcElevatedServer.RpcElevatedServerClient(
-                new NamedPipeChannel(wfc_serverPipe, wfc_serverPipeName, new NamedPipeChannelOptions
+                new NamedPipeChannel(serverName, pipeName, new NamedPipeChannelOptions
                 { 
                     ConnectionTimeout = 2000
                 }));
@@ -76,7 +76,7 @@ namespace WindowsFirewallControl.Proxy
             catch (Exception ex)
             {
                 Log.Error(202, "Error: The communication with the service was unexpectedly closed. Can't create a new rule.", 
-                    $"Message: " + ex.Message, "Solution: Restart Draberia Windows Firewall Control service.");               
+                    "Message: " + ex.Message, "Solution: Restart Draberia Windows Firewall Control service.");               
             }
         }
 
@@ -168,7 +168,7 @@ namespace WindowsFirewallControl.Proxy
             {
                 if (save)
                 {
-                    RegistryService.SetValue(RegValue.NotificationBehavior, (int)notificationBehavior);
+                    RegistryService.SetValue(RegValue.NotificationBehavior, notificationBehavior);
                 }
 
                 return _client.SetNotificationBehavior(new NotificationBehaviorMessage { Behavior = notificationBehavior }).Value;

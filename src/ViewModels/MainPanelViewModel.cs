@@ -18,14 +18,14 @@ namespace WindowsFirewallControl.ViewModels
         {
             TabItems = new ObservableCollection<TabItemData>
             {
-                new TabItemData(TranslationService.GetValue("070"), new TabDashboardViewModel(), HelpFile.lblHome),
+                new TabItemData(TranslationService.GetValue("070"), new TabDashboardViewModel(), HelpFile.Home),
                 new TabItemData(TranslationService.GetValue("100"), new TabProfilesViewModel(), 14),
                 new TabItemData(TranslationService.GetValue("200"), new TabNotificationsViewModel(), 16),
                 new TabItemData(TranslationService.GetValue("300"), new TabOptionsViewModel(), 19),
                 new TabItemData(TranslationService.GetValue("400"), new TabRulesViewModel(), 23),
                 new TabItemData(TranslationService.GetValue("450"), new TabShieldViewModel(), 27),
                 new TabItemData(TranslationService.GetValue("500"), new TabToolsViewModel(), 29),
-                new TabItemData(TranslationService.GetValue("600"), new TabAboutViewModel(), HelpFile.lblAbout)
+                new TabItemData(TranslationService.GetValue("600"), new TabAboutViewModel(), HelpFile.About)
             };
             m_SelectedTab = TabItems[0];
         }

@@ -25,12 +25,12 @@ namespace WindowsFirewallControl.Views
             InitializeComponent();
 
             LockButton.IsEnabled = Manager.Instance.IsAdmin;
-            PasswordBox1.Focus();
+            HiddenPasswordBox.Focus();
 
             if (!Manager.Instance.IsAvailable)
             {
                 LockButton.Content = TranslationService.GetValue("033"); // unlock
-                TextBlock1.Text = TranslationService.GetValue("036"); // filtering disabled
+                MessageText.Text = TranslationService.GetValue("036"); // filtering disabled
             }
         }
 
@@ -58,17 +58,17 @@ namespace WindowsFirewallControl.Views
 
                 if (m_ShowPassword)
                 {
-                    PasswordBox1.Visibility = Visibility.Hidden;
-                    TextBox1.Visibility = Visibility.Visible;
-                    TextBox1.Focus();
-                    TextBox1.SelectionStart = TextBox1.Text.Length;
+                    HiddenPasswordBox.Visibility = Visibility.Hidden;
+                    ShownPasswordBox.Visibility = Visibility.Visible;
+                    ShownPasswordBox.Focus();
+                    ShownPasswordBox.SelectionStart = ShownPasswordBox.Text.Length;
                 }
                 else
                 {
-                    PasswordBox1.Visibility = Visibility.Visible;
-                    TextBox1.Visibility = Visibility.Hidden;
-                    SetSelection(PasswordBox1, Password.Length, 0);
-                    PasswordBox1.Focus();
+                    HiddenPasswordBox.Visibility = Visibility.Visible;
+                    ShownPasswordBox.Visibility = Visibility.Hidden;
+                    SetSelection(HiddenPasswordBox, Password.Length, 0);
+                    HiddenPasswordBox.Focus();
                 }
 
                 OnPropertyChanged(nameof(ShowPassword));
@@ -102,9 +102,9 @@ namespace WindowsFirewallControl.Views
                     {
                         Password = string.Empty;
                         if (ShowPassword)
-                            TextBox1.Focus();
+                            ShownPasswordBox.Focus();
                         else
-                            PasswordBox1.Focus();
+                            HiddenPasswordBox.Focus();
 
                         return;
                     }
@@ -117,9 +117,9 @@ namespace WindowsFirewallControl.Views
                 m_FirstTyped = true;
                 OnPropertyChanged(nameof(Password));
                 if (ShowPassword)
-                    TextBox1.Focus();
+                    ShownPasswordBox.Focus();
                 else
-                    PasswordBox1.Focus();
+                    HiddenPasswordBox.Focus();
             }
         }
 

@@ -30,9 +30,9 @@ namespace WindowsFirewallControl.Views
 
             if (updateConfig.HasError)
             {
-                Button3.Visibility = Visibility.Hidden;
-                Button1.Visibility = Visibility.Hidden;
-                Button2.Content = TranslationService.GetValue("003");
+                ActionButton.Visibility = Visibility.Hidden;
+                YesButton.Visibility = Visibility.Hidden;
+                NoButton.Content = TranslationService.GetValue("003");
                 Message = updateConfig.Exception;
             }
             else if (!string.IsNullOrWhiteSpace(updateConfig.Message))
@@ -40,9 +40,9 @@ namespace WindowsFirewallControl.Views
                 // Vendor notices use '|' as a line separator; each one becomes a newline in the
                 // text block.
                 Message = updateConfig.Message.Replace('|', '\n');
-                Button3.Content = TranslationService.GetValue("071");
-                Button1.Visibility = Visibility.Hidden;
-                Button2.Content = TranslationService.GetValue("003");
+                ActionButton.Content = TranslationService.GetValue("071");
+                YesButton.Visibility = Visibility.Hidden;
+                NoButton.Content = TranslationService.GetValue("003");
             }
             else if (updateConfig.IsNewVersion)
             {
@@ -53,9 +53,9 @@ namespace WindowsFirewallControl.Views
             }
             else
             {
-                Button3.Visibility = Visibility.Hidden;
-                Button1.Visibility = Visibility.Hidden;
-                Button2.Content = TranslationService.GetValue("003");
+                ActionButton.Visibility = Visibility.Hidden;
+                YesButton.Visibility = Visibility.Hidden;
+                NoButton.Content = TranslationService.GetValue("003");
                 Message = TranslationService.GetValue("605");
             }
 
@@ -83,7 +83,7 @@ namespace WindowsFirewallControl.Views
             {
                 // Return follows the visible buttons: it accepts when Yes is shown and dismisses
                 // otherwise.
-                if (Button1.Visibility == Visibility.Visible)
+                if (YesButton.Visibility == Visibility.Visible)
                     YesClick(null, e);
                 else NoClick(null, e);
             }

@@ -6,14 +6,14 @@ namespace WindowsFirewallControl.Views
 {
     public partial class UserDialog : DialogBase
     {
-        public UserDialog(int id)
+        public UserDialog(int action)
         {
             DataContext = this;
-            // Only id 0 selects the first message; any other id, negative included, selects the
-            // second.
-            Message = id == 0 ? TranslationService.GetValue("009") : TranslationService.GetValue("010");
-            // The same id is also exposed through ProgressColor.
-            ProgressColor = id;
+            // Only action 0 selects the first message; any other action, negative included, selects
+            // the second.
+            Message = action == 0 ? TranslationService.GetValue("009") : TranslationService.GetValue("010");
+            // The same action is also exposed through Action.
+            Action = action;
 
             InitializeComponent();
         }
@@ -33,7 +33,7 @@ namespace WindowsFirewallControl.Views
             base.OnMouseDown(e);
         }
 
-        public int ProgressColor { get; set; }
+        public int Action { get; set; }
 
         public string Message { get; }
     }

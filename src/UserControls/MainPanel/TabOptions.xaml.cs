@@ -50,10 +50,10 @@ namespace WindowsFirewallControl.UserControls.MainPanel
             if (key != Key.LeftCtrl && key != Key.RightCtrl && key != Key.LeftAlt && key != Key.RightAlt &&
                 key != Key.LeftShift && key != Key.RightShift)
             {
-                int keyIndex = (int)key;
+                int keyValue = (int)key;
                 // Looks up the name whose value equals the Key enum number. If no entry matches,
                 // the name is null and nothing is appended.
-                string keyName = Manager.Instance.HotKeysService.Keys.FirstOrDefault(x => x.Value == keyIndex).Key;
+                string keyName = Manager.Instance.HotKeysService.Keys.FirstOrDefault(x => x.Value == keyValue).Key;
                 hotKey.Append(keyName);
             }
 
@@ -74,19 +74,19 @@ namespace WindowsFirewallControl.UserControls.MainPanel
             switch (Convert.ToInt32(((TextBox)sender).Tag))
             {
                 case 1:
-                    _vm.MpHotKeyText = hotKey.ToString();
+                    _vm.MpHotKeyText = combination;
                     break;
                 case 2:
-                    _vm.RpHotKeyText = hotKey.ToString();
+                    _vm.RpHotKeyText = combination;
                     break;
                 case 3:
-                    _vm.CpHotKeyText = hotKey.ToString();
+                    _vm.CpHotKeyText = combination;
                     break;
                 case 4:
-                    _vm.ProfileHotKeyText = hotKey.ToString();
+                    _vm.ProfileHotKeyText = combination;
                     break;
                 case 5:
-                    _vm.ElevateHotKeyText = hotKey.ToString();
+                    _vm.ElevateHotKeyText = combination;
                     break;
             }
 

@@ -17,7 +17,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 
         public System.Windows.Input.ICommand HelpCommand { get; } = new RelayCommand(() =>
         {
-            Manager.Instance.OpenHelpFile(HelpFile.lblAbout);
+            Manager.Instance.OpenHelpFile(HelpFile.About);
         });
 
         bool m_IsAutoUpdate = false;

@@ -17,7 +17,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 
         public ICommand HelpCommand { get; } = new RelayCommand(() =>
         {
-            Manager.Instance.OpenHelpFile(HelpFile.lblHome);
+            Manager.Instance.OpenHelpFile(HelpFile.Home);
         });
 
         internal TabDashboardViewModel()

@@ -30,7 +30,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
         private ObservableCollection<string> m_Exceptions;
         private string m_SelectedException;
         private string m_NewException;
-        public ICommand HelpCommand { get; } = new RelayCommand(() => Manager.Instance.OpenHelpFile(12 + 2 + 2));
+        public ICommand HelpCommand { get; } = new RelayCommand(() => Manager.Instance.OpenHelpFile(16));
         private RelayCommand m_ActionCommand;
         private RelayCommand m_AddCommand;
         private RelayCommand m_RemoveCommand;
@@ -53,10 +53,10 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
             }
             // The behavior flags are recovered by looking for member names in the enum's string
             // form, so a combined value can set several of these booleans at once.
-            string tmp = Manager.Instance.ProxyClient.GetNotificationBehavior().ToString();
-            m_IsAllowBehavior = tmp.Contains("Allow");
-            m_IsBlockBehavior = tmp.Contains("Block");
-            m_IsDisabledBehavior = tmp.Contains("Disabled");
+            string behavior = Manager.Instance.ProxyClient.GetNotificationBehavior().ToString();
+            m_IsAllowBehavior = behavior.Contains("Allow");
+            m_IsBlockBehavior = behavior.Contains("Block");
+            m_IsDisabledBehavior = behavior.Contains("Disabled");
             m_Timeout = Manager.Instance.Timeout;
             m_Expiration = Manager.Instance.Expiration;
             _notificationOnTop = Manager.Instance.NotificationOnTop;
@@ -579,7 +579,7 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
                 SelectedException = exceptionIndex < Exceptions.Count ? Exceptions[exceptionIndex] : Exceptions[Exceptions.Count - 1];
             }
 
-            Manager.Instance.ProxyClientElevated.SetNotificationExceptions(Exceptions.Select(x => x).ToList());
+            Manager.Instance.ProxyClientElevated.SetNotificationExceptions(Exceptions.ToList());
         }
 
         private NotificationBehavior GetNotificationBehavior()
@@ -587,21 +587,21 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
             int behavior = 0;
             if (m_IsAllowBehavior)
             {
-                behavior += 0x02;
+                behavior += (int)NotificationBehavior.Allow;
             }
             if (m_IsBlockBehavior)
             {
-                behavior += 0x04;
+                behavior += (int)NotificationBehavior.Block;
             }
             if (m_IsDisabledBehavior)
             {
-                behavior += 0x08;
+                behavior += (int)NotificationBehavior.Disabled;
             }
             // Enum.TryParse on a numeric string yields that number even when no single member has
             // it, so combined flags survive. For example, Allow and Block together give 0x02 +
             // 0x04 = 6, and with nothing checked the result is 0.
-            Enum.TryParse(behavior.ToString(CultureInfo.InvariantCulture), out NotificationBehavior type);
-            return type;
+            Enum.TryParse(behavior.ToString(CultureInfo.InvariantCulture), out NotificationBehavior notificationBehavior);
+            return notificationBehavior;
         }
     }
 }

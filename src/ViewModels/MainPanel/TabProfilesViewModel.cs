@@ -108,14 +108,14 @@ namespace WindowsFirewallControl.ViewModels.MainPanel
 				else if (value)
 				{
 					// Asked only when switching off, until the user chooses not to be asked again.
-					var vm = new ActionDialogConfirmation(RegValue.UserConfirmProfile)
+					var dialog = new ActionDialogConfirmation(RegValue.UserConfirmProfile)
 					{
 						WindowStartupLocation = WindowStartupLocation.CenterOwner,
 						Owner = (Window)Manager.Instance.ViewManager.MainPanel,
 					};
-					vm.ShowDialog();
+					dialog.ShowDialog();
 					// If the dialog is cancelled the flag stays false and the level is unchanged.
-					if (vm.Action)
+					if (dialog.Action)
 					{
 						m_IsDisabled = true;
 						if (m_IsDisabled)
