@@ -20,7 +20,7 @@ namespace WindowsFirewallControl.Services
     {
         #region Private Fields
 
-        private const string FileExtensions = "Applications (*.exe; *.dll; *.bin; *.setup *.scr *.tmp)|*.exe;*.dll;*.bin;*.setup;*.scr;*.tmp";
+        private const string ProgramFileFilter = "Applications (*.exe; *.dll; *.bin; *.setup *.scr *.tmp)|*.exe;*.dll;*.bin;*.setup;*.scr;*.tmp";
 
         private static readonly Dictionary<int, string> Protocols = new Dictionary<int, string>
         {
@@ -81,7 +81,7 @@ namespace WindowsFirewallControl.Services
             { "143:*", "Multicast Listener Report" }
         };
 
-        private static string m_WindowTitle;
+        private static string m_ProgramPath;
 
         #endregion
 
@@ -98,7 +98,7 @@ namespace WindowsFirewallControl.Services
                 DefaultExt = "exe",
                 CheckFileExists = true,
                 CheckPathExists = true,
-                Filter = FileExtensions,
+                Filter = ProgramFileFilter,
                 Multiselect = true,
                 Title = TranslationService.GetValue("021")
             };
@@ -144,7 +144,7 @@ namespace WindowsFirewallControl.Services
             timer.Elapsed += (a, b) =>
             {
                 var hWnd = NativeMethodsWrapper.GetActiveWindow();
-                var filePath = NativeMethodsWrapper.GetProcessPath((IntPtr)hWnd).Trim();
+                var filePath = NativeMethodsWrapper.GetProcessPath(hWnd).Trim();
 
                 if (hWnd > 0)
                 {
@@ -157,7 +157,7 @@ namespace WindowsFirewallControl.Services
                         timer.Stop();
                         // The static field carries the path out of the timer callback to the code
                         // after ShowDialog returns.
-                        m_WindowTitle = filePath;
+                        m_ProgramPath = filePath;
                         Application.Current.Dispatcher.Invoke(userDialog.Close);
                     }
                 }
@@ -167,13 +167,13 @@ namespace WindowsFirewallControl.Services
             userDialog.ShowDialog();
             timer.Close();
 
-            if (m_WindowTitle != null)
+            if (m_ProgramPath != null)
             {
                 CreateRule(new List<Rule>
                 {
                     new Rule
                     {
-                        Program = m_WindowTitle,
+                        Program = m_ProgramPath,
                         Protocol = 256,
                         Action = action,
                         Direction = GetDirection(),
@@ -182,7 +182,7 @@ namespace WindowsFirewallControl.Services
                 });
 
                 // Cleared so the next call does not reuse this path.
-                m_WindowTitle = null;
+                m_ProgramPath = null;
             }
 
             parentWindow.Topmost = false;
@@ -284,20 +284,20 @@ namespace WindowsFirewallControl.Services
         /// Only exact entries are replaced, so "8:*,3:4,7:0" becomes "Echo Request,Type 3, Code
         /// 4,7:0". Some names contain commas, so the result cannot be split back.
         /// </summary>
-        private static string ReplaceIcmpTypes(string icmpType, IReadOnlyDictionary<string, string> icmpTypes)
+        private static string ReplaceIcmpTypes(string icmpTypesAndCodes, IReadOnlyDictionary<string, string> names)
         {
-            var icmpTypes2 = icmpType.Split(',');
-            var count = icmpTypes2.Length;
+            var entries = icmpTypesAndCodes.Split(',');
+            var count = entries.Length;
 
             while (count-- > 0)
             {
-                if (icmpTypes.ContainsKey(icmpTypes2[count]))
+                if (names.ContainsKey(entries[count]))
                 {
-                    icmpTypes2[count] = icmpTypes[icmpTypes2[count]];
+                    entries[count] = names[entries[count]];
                 }
             }
 
-            return string.Join(",", icmpTypes2);
+            return string.Join(",", entries);
         }
 
         #endregion

@@ -27,13 +27,13 @@ namespace WindowsFirewallControl.Services
                 // gives "\device\harddiskvolume2", which is replaced by its drive letter. With no
                 // match the prefix is removed, and fewer than two segments throws.
                 var split = input.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-                var shortLocation = $"\\{split[0]}\\{split[1]}";
-                var longerLocation = input.Replace(shortLocation, GetDriveLetter(shortLocation));
+                var devicePath = $"\\{split[0]}\\{split[1]}";
+                var resolvedPath = input.Replace(devicePath, GetDriveLetter(devicePath));
 
-                if (longerLocation.Contains('~'))
-                    longerLocation = Path.GetFullPath(longerLocation);
+                if (resolvedPath.Contains('~'))
+                    resolvedPath = Path.GetFullPath(resolvedPath);
 
-                return longerLocation;
+                return resolvedPath;
             }
             catch (Exception ex)
             {
@@ -53,17 +53,17 @@ namespace WindowsFirewallControl.Services
         /// ignoring case, or an empty string. The buffer is cleared on each pass, so an unmapped
         /// letter compares as empty.
         /// </summary>
-        private static string GetDriveLetter(string longPath)
+        private static string GetDriveLetter(string devicePath)
         {
-            var shortLocation = new StringBuilder(250);
+            var target = new StringBuilder(250);
 
             for (var c = 'A'; c <= 'Z'; c++)
             {
-                shortLocation.Clear();
+                target.Clear();
 
-                QueryDosDevice($"{c}:", shortLocation, 250);
+                QueryDosDevice($"{c}:", target, 250);
 
-                if (string.Compare(shortLocation.ToString(), longPath, StringComparison.OrdinalIgnoreCase) != 0) continue;
+                if (string.Compare(target.ToString(), devicePath, StringComparison.OrdinalIgnoreCase) != 0) continue;
 
                 return $"{c}:";
             }

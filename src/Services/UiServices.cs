@@ -22,13 +22,13 @@ namespace WindowsFirewallControl.Services
         {
             foreach (var item in contextMenuDictionary)
             {
-                var selectedMenuItem = dataGrid.Columns.FirstOrDefault(x =>
-                    (string)((TextBlock)x.Header).Text == item.Key);
+                var column = dataGrid.Columns.FirstOrDefault(x =>
+                    ((TextBlock)x.Header).Text == item.Key);
 
-                if (selectedMenuItem == null) continue;
+                if (column == null) continue;
 
                 if (item.Value == '0')
-                    selectedMenuItem.Visibility = Visibility.Collapsed;
+                    column.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -96,23 +96,23 @@ namespace WindowsFirewallControl.Services
                 return;
             }
 
-            var selectedMenuItem = dataGrid.Columns.FirstOrDefault(x =>
-                (string)((TextBlock)x.Header).Text == menuItem.Header.ToString());
+            var column = dataGrid.Columns.FirstOrDefault(x =>
+                ((TextBlock)x.Header).Text == menuItem.Header.ToString());
 
-            if (selectedMenuItem == null) return;
+            if (column == null) return;
 
             // IsChecked is read as the state before the click. Checked means the column was
             // visible, so the column is hidden here and the flag is flipped.
             if (menuItem.IsChecked)
             {
-                selectedMenuItem.Visibility = Visibility.Collapsed;
+                column.Visibility = Visibility.Collapsed;
                 // '0' and '1' are the values RestoreColumnsVisibilityOnDataGrid reads back.
                 contextMenuDictionary[menuItem.Header.ToString()] = '0';
                 menuItem.IsChecked = false;
             }
             else
             {
-                selectedMenuItem.Visibility = Visibility.Visible;
+                column.Visibility = Visibility.Visible;
                 contextMenuDictionary[menuItem.Header.ToString()] = '1';
                 menuItem.IsChecked = true;
             }

@@ -91,18 +91,18 @@ internal static class AuthenticodeTools
     {
         try
         {
-            // Stores the signer in the shared static IsIssuer for CheckIfSigned to read. Example:
+            // Stores the signer in the shared static Issuer for CheckIfSigned to read. Example:
             // "CN=Example Ltd, O=..." becomes "Example Ltd". A subject without a comma throws in
             // Substring and is treated as unsigned.
-            IsIssuer = X509Certificate.CreateFromSignedFile(filename).Subject;
-            int index = IsIssuer.IndexOf(",", StringComparison.Ordinal);
-            IsIssuer = IsIssuer.Substring(3, index - 3).Trim();
+            Issuer = X509Certificate.CreateFromSignedFile(filename).Subject;
+            int index = Issuer.IndexOf(",", StringComparison.Ordinal);
+            Issuer = Issuer.Substring(3, index - 3).Trim();
         }
         catch { return false; }
         return true;
     }
 
-    public static string IsIssuer = string.Empty;
+    public static string Issuer = string.Empty;
 
     /// <summary>
     /// The literal "System" path skips verification and gets the unsigned text.
@@ -115,16 +115,16 @@ internal static class AuthenticodeTools
             return false;
         }
 
-        // IsSigned must run first because it fills IsIssuer, which the names below use.
+        // IsSigned must run first because it fills Issuer, which the names below use.
         if (IsSigned(appPath))
         {
             if (IsTrusted(appPath))
             {
-                name = TranslationService.GetValue("001") + " (" + IsIssuer + ")";
+                name = TranslationService.GetValue("001") + " (" + Issuer + ")";
                 return true;
             }
 
-            name = TranslationService.GetValue("860") + " (" + IsIssuer + ")";
+            name = TranslationService.GetValue("860") + " (" + Issuer + ")";
             return false;
         }
 
@@ -140,17 +140,17 @@ internal static class AuthenticodeTools
 internal sealed class UnmanagedPointer : IDisposable
 {
     private nint m_Ptr;
-    private readonly AllocMethod m_Meth;
+    private readonly AllocMethod m_Method;
 
-    internal UnmanagedPointer(nint ptr, AllocMethod method) { m_Meth = method; m_Ptr = ptr; }
+    internal UnmanagedPointer(nint ptr, AllocMethod method) { m_Method = method; m_Ptr = ptr; }
     ~UnmanagedPointer() { Dispose(false); }
 
     private void Dispose(bool disposing)
     {
         if (m_Ptr != IntPtr.Zero)
         {
-            if (m_Meth == AllocMethod.HGlobal) Marshal.FreeHGlobal(m_Ptr);
-            else if (m_Meth == AllocMethod.CoTaskMem) Marshal.FreeCoTaskMem(m_Ptr);
+            if (m_Method == AllocMethod.HGlobal) Marshal.FreeHGlobal(m_Ptr);
+            else if (m_Method == AllocMethod.CoTaskMem) Marshal.FreeCoTaskMem(m_Ptr);
             m_Ptr = IntPtr.Zero;
         }
         if (disposing) GC.SuppressFinalize(this);

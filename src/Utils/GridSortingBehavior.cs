@@ -84,20 +84,20 @@ public static class GridSortingBehavior
                 ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(grid.ItemsSource);
                 // A converter is only taken from a Binding, so the column's binding is one here.
                 var binding = (Binding)column.Binding;
-                lcv.CustomSort = new ComparerWithComparer(converter, direction, binding.Path?.Path, binding.ConverterParameter);
+                lcv.CustomSort = new ConverterComparer(converter, direction, binding.Path?.Path, binding.ConverterParameter);
             }
         }
     }
 }
 
-internal class ComparerWithComparer : IComparer
+internal class ConverterComparer : IComparer
 {
     private readonly IValueConverter m_Converter;
     private readonly ListSortDirection m_Direction;
     private readonly string m_Path;
     private readonly object m_Parameter;
 
-    public ComparerWithComparer(IValueConverter converter,
+    public ConverterComparer(IValueConverter converter,
                                 ListSortDirection direction,
                                 string path,
                                 object parameter)

@@ -27,8 +27,8 @@ public class NativeMethodsWrapper
     {
         try
         {
-            GetWindowThreadProcessId(hwnd, out uint _pid);
-            return Process.GetProcessById((int)_pid).MainModule.FileName;
+            GetWindowThreadProcessId(hwnd, out uint processId);
+            return Process.GetProcessById((int)processId).MainModule.FileName;
         }
         catch
         {

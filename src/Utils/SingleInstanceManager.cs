@@ -30,7 +30,7 @@ internal class SingleInstanceManager
     {
         _args = args;
         _semaphoreName = semaphoreName;
-        _pipeName = $"{"MB.WFC.SingleInstanceManager.PipeStream"}";
+        _pipeName = "MB.WFC.SingleInstanceManager.PipeStream";
     }
 
     internal bool IsFirstInstance()

@@ -25,7 +25,7 @@ namespace WindowsFirewallControl.Utils
             if (settings == null)
             {
                 if (regValue == RegValue.PlacementNotification)
-                    window.ExtendedWidth = new GridLength(Convert.ToDouble(80), GridUnitType.Pixel);
+                    window.ExtendedWidth = new GridLength(80, GridUnitType.Pixel);
 
                 return;
             }
@@ -52,9 +52,9 @@ namespace WindowsFirewallControl.Utils
             {
                 int left = Convert.ToInt32(Math.Round(Convert.ToDouble(values[1])));
                 int top = Convert.ToInt32(Math.Round(Convert.ToDouble(values[0])));
-                int right = Convert.ToInt32(Math.Round(Convert.ToDouble(values[2])));
-                int bottom = Convert.ToInt32(Math.Round(Convert.ToDouble(values[3])));
-                var rect = new System.Drawing.Rectangle(left, top, right, bottom);
+                int width = Convert.ToInt32(Math.Round(Convert.ToDouble(values[2])));
+                int height = Convert.ToInt32(Math.Round(Convert.ToDouble(values[3])));
+                var rect = new System.Drawing.Rectangle(left, top, width, height);
 
                 if (screen.WorkingArea.Contains(rect))
                     isVisible = true;

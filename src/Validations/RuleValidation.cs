@@ -105,14 +105,14 @@ namespace WindowsFirewallControl.Validations
 
             foreach (string item in list)
             {
-                string[] split1 = item.Split('-');
+                string[] rangeParts = item.Split('-');
 
-                switch (split1.Count())
+                switch (rangeParts.Count())
                 {
                     case 1:
-                        string[] split2 = item.Split('/');
+                        string[] prefixParts = item.Split('/');
 
-                        switch (split2.Count())
+                        switch (prefixParts.Count())
                         {
                             case 1:
 
@@ -130,12 +130,12 @@ namespace WindowsFirewallControl.Validations
 
                             case 2:
 
-                                if (GetAddressFamily(split2[0]) == AddressFamily.Unknown)
-                                    result = $"{TranslationService.GetValue("924")}\n{split2[0]}";
+                                if (GetAddressFamily(prefixParts[0]) == AddressFamily.Unknown)
+                                    result = $"{TranslationService.GetValue("924")}\n{prefixParts[0]}";
 
                                 // Checked after the address, so a bad mask message replaces a bad
                                 // address message for the same item.
-                                if (!IsValidSubnetMask(split2[1], GetAddressFamily(split2[0])))
+                                if (!IsValidSubnetMask(prefixParts[1], GetAddressFamily(prefixParts[0])))
                                     result = $"{TranslationService.GetValue("933")}\n{item}";
 
                                 break;
@@ -149,12 +149,12 @@ namespace WindowsFirewallControl.Validations
 
                     case 2:
 
-                        if (GetAddressFamily(split1[0]) == AddressFamily.Unknown
-                            || GetAddressFamily(split1[1]) == AddressFamily.Unknown)
+                        if (GetAddressFamily(rangeParts[0]) == AddressFamily.Unknown
+                            || GetAddressFamily(rangeParts[1]) == AddressFamily.Unknown)
                             result = $"{TranslationService.GetValue("924")}";
 
-                        if (!IsValidRange(split1[0], split1[1]))
-                            result = $"{TranslationService.GetValue("923")}\n{split1[0]}-{split1[1]}";
+                        if (!IsValidRange(rangeParts[0], rangeParts[1]))
+                            result = $"{TranslationService.GetValue("923")}\n{rangeParts[0]}-{rangeParts[1]}";
 
                         break;
 
@@ -249,7 +249,7 @@ namespace WindowsFirewallControl.Validations
         }
 
         private static bool IsValidIpV4Range(string lower, string upper) =>
-            IpV4ToInt32(lower) < IpV4ToInt32(upper);
+            IpV4ToNumber(lower) < IpV4ToNumber(upper);
 
         private static bool IsValidIpV6Range(string lower, string upper)
         {
@@ -272,9 +272,9 @@ namespace WindowsFirewallControl.Validations
 
         private static AddressFamily GetAddressFamily(string addr)
         {
-            if (IPAddress.TryParse(addr, out IPAddress addrBytes))
+            if (IPAddress.TryParse(addr, out IPAddress address))
             {
-                switch (addrBytes.AddressFamily)
+                switch (address.AddressFamily)
                 {
                     case AddressFamily.InterNetwork:
 
@@ -294,7 +294,7 @@ namespace WindowsFirewallControl.Validations
             return AddressFamily.Unknown;
         }
 
-        private static double IpV4ToInt32(string ipAddress)
+        private static double IpV4ToNumber(string ipAddress)
         {
             double result = 0;
             string[] split = ipAddress.Split('.');

@@ -40,7 +40,7 @@ namespace FirewallService
                 : parts[0].ToLowerInvariant() == "in" ? RuleDirection.In
                 : throw new FormatException($"Direction must be 'out' or 'in', not '{parts[0]}'.");
             var localPort = ParsePort(parts[3], "local");
-            var port = ParsePort(parts[5], "remote");
+            var remotePort = ParsePort(parts[5], "remote");
             if (!int.TryParse(parts[6], out var pid) || pid < 0)
             {
                 throw new FormatException($"Bad process id '{parts[6]}'.");
@@ -57,7 +57,7 @@ namespace FirewallService
                 LocalAddresses = parts[2],
                 LocalPorts = localPort.ToString(CultureInfo.InvariantCulture),
                 RemoteAddresses = parts[4],
-                RemotePorts = port.ToString(CultureInfo.InvariantCulture),
+                RemotePorts = remotePort.ToString(CultureInfo.InvariantCulture),
                 ProcessId = pid,
                 Enabled = RuleEnabled.Yes,
                 TimeGenerated = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
